@@ -18,7 +18,8 @@ namespace Custom
   {
     static BrivoNia brivoNia = new BrivoNia();
 
-    public const string domain = "https://license-server.example/";
+    public const string defaultDomain = "https://license-server.example/";
+    static string domain => boatrace.Config.GetInstance().licenseServer;
     public const string release_site = "grebes";
     public const string debug_site = "coot";
 

@@ -77,7 +77,7 @@ namespace Custom
             }
             roslyn = null;
         }
-        public void Do(string request = null, object[] args = null)
+        public void Do(string request = null, params object[] args)
         {
             // The caller's array becomes the single element of argsobj, so it is passed on as one
             // value.

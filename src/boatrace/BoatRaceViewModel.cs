@@ -53,14 +53,6 @@ namespace boatrace
         , 不明
     }
 
-    public enum レースグレード
-    {
-        /// <summary>
-        /// Starts at 0, so default(レースグレード) is SG, not 不明.
-        /// </summary>
-        SG, G1, G2, G3, 一般, 不明
-    }
-
     /// <summary>
     /// A file with both "using System;" and "using boatrace;" cannot name TimeZone unqualified,
     /// because it is ambiguous with System.TimeZone.

@@ -1,5 +1,3 @@
-using BoatRace.Models;
-using Booster;
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;

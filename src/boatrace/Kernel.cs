@@ -234,7 +234,7 @@ namespace boatrace
             {
                 foreach (var v in 投票候補.Values)
                 {
-                    if (v.race == race && v.status == 投票.Status.未確定) v.Translate();
+                    if (v.race == race && v.status == 投票.Status.処理待ち) v.Translate();
                 }
             }
         }
@@ -253,7 +253,7 @@ namespace boatrace
                 {
                     if (v.race != race) continue;
 
-                    if (v.status == 投票.Status.未確定)
+                    if (v.status == 投票.Status.処理待ち)
                     {
                         // レース締め切り超過
 
@@ -664,7 +664,7 @@ namespace boatrace
                             DateTime refeTime = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0).AddMinutes(1);
                             foreach (var voting in 投票候補)
                             {
-                                if (voting.Value.status == 投票.Status.未確定)
+                                if (voting.Value.status == 投票.Status.処理待ち)
                                 {
                                     if (voting.Value.voteTime < refeTime)
                                     {
@@ -1168,7 +1168,7 @@ namespace boatrace
                             // 投票対象レースを検索
                             foreach (var voting in 投票候補)
                             {
-                                if (voting.Value.status == 投票.Status.未確定)
+                                if (voting.Value.status == 投票.Status.処理待ち)
                                 {
                                     if (voting.Value.voteTime.AddSeconds(-30) < dt)
                                     {
@@ -1863,7 +1863,7 @@ namespace boatrace
                     var outputMap = new Dictionary<DateTime, List<string>>();
                     foreach (var voting in 投票候補)
                     {
-                        if (voting.Value.status == 投票.Status.未確定)
+                        if (voting.Value.status == 投票.Status.処理待ち)
                         {
                             var voteTime = voting.Value.voteTime;
                             var prevStatus = voting.Value.status;

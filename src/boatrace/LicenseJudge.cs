@@ -1,5 +1,5 @@
 using Custom;
-using Custom.Roslyn;
+using static Custom.Roslyn;
 using System;
 using System.Drawing;
 using System.IO;

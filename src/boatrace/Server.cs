@@ -1,4 +1,5 @@
 using System;
+using ProcTree = Custom.AppUtil.ProcTree;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;

@@ -75,7 +75,7 @@ namespace boatrace
             {
                 wc.Encoding = Encoding.UTF8;
                 url = wc.DownloadString(
-                    $"https://boatrace.jp/owpc/pc/race/raceindex?jcd={((int)jyoCode):D2}&hd={日付}");
+                    $"{Config.GetInstance().raceDataSite}/owpc/pc/race/raceindex?jcd={((int)jyoCode):D2}&hd={日付}");
             }
             cheat = new CheatHtml(url);
 

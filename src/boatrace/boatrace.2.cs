@@ -9,10 +9,8 @@ using System.Text;
 using System.Windows.Forms;
 
 using Custom;
-using Microsoft.WindowsAPICodePack.Shell;
 using OpenQA.Selenium;
 using OpenQA.Selenium.Support.Extensions;
-using SeleniumExtras.WaitHelpers;
 using WebDriverManager;
 
 namespace boatrace
@@ -312,7 +310,7 @@ namespace boatrace
 						l2.Add(kk.レース番号.ToString());
 						// The lane is written as one digit, so lane 3 gives "3". A lane outside 1
 						// to 9 makes ElementAt throw.
-						l2.Add("123456789".ElementAt(kk.枠 - 1).ToString());
+						l2.Add("123456789".ElementAt((int)kk.枠 - 1).ToString());
 						l2.Add(kk.進入コース.ToString());
 						l2.Add(kk.スタートタイミング.ToString());
 						l2.Add(kk.成績.ToString());
@@ -635,7 +633,7 @@ namespace boatrace
 				var 氏名 = doc.getContent(i).Replace("&nbsp;", "").Trim();
 				if((i = doc.nextElementByTagName(i, "tr", "td", "td", "a")) < 0 || limit < i) return;
 				var s1 = doc.getContent(i).Trim();
-				var s2 = "https://boatrace.jp";
+				var s2 = Config.GetInstance().raceDataSite;
 				// With no link text, both the label and the URL are empty.
 				if(String.IsNullOrEmpty(s1))
 				{
@@ -968,7 +966,7 @@ namespace boatrace
 					using(WebClient wc = new WebClient())
 					{
 						wc.Encoding = System.Text.Encoding.UTF8;
-						html = wc.DownloadString($"https://boatrace.jp/owpc/pc/data/racersearch/course?toban={登録番号}");
+						html = wc.DownloadString($"{Config.GetInstance().raceDataSite}/owpc/pc/data/racersearch/course?toban={登録番号}");
 					}
 				}
 
@@ -1145,7 +1143,7 @@ namespace boatrace
 					using(WebClient wc = new WebClient())
 					{
 						wc.Encoding = System.Text.Encoding.UTF8;
-						html = wc.DownloadString($"https://boatrace.jp/owpc/pc/data/racersearch/season?toban={登録番号}");
+						html = wc.DownloadString($"{Config.GetInstance().raceDataSite}/owpc/pc/data/racersearch/season?toban={登録番号}");
 					}
 				}
 

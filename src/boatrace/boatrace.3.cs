@@ -1477,7 +1477,7 @@ namespace boatrace
                     using (var client = new WebClient())
                     {
                         client.Encoding = Encoding.UTF8;
-                        html = client.DownloadString($"https://boatrace.jp/owpc/pc/race/pcexpect?rno={レース番号}&jcd={(int)開催場:D2}&hd={締切予定時刻:yyyyMMdd}");
+                        html = client.DownloadString($"{Config.GetInstance().raceDataSite}/owpc/pc/race/pcexpect?rno={レース番号}&jcd={(int)開催場:D2}&hd={締切予定時刻:yyyyMMdd}");
                     }
                 }
                 var cheat = new CheatHtml(html);
@@ -1522,7 +1522,7 @@ namespace boatrace
                     using (var client = new WebClient())
                     {
                         client.Encoding = Encoding.UTF8;
-                        html = client.DownloadString($"https://boatrace.jp/owpc/pc/race/racelist?rno={レース番号}&jcd={(int)開催場:D2}&hd={締切予定時刻:yyyyMMdd}");
+                        html = client.DownloadString($"{Config.GetInstance().raceDataSite}/owpc/pc/race/racelist?rno={レース番号}&jcd={(int)開催場:D2}&hd={締切予定時刻:yyyyMMdd}");
                     }
                 }
                 var cheat = new CheatHtml(html);
@@ -1641,7 +1641,7 @@ namespace boatrace
                     using (var client = new WebClient())
                     {
                         client.Encoding = Encoding.UTF8;
-                        html = client.DownloadString($"https://boatrace.jp/owpc/pc/race/odds3t?rno={レース番号}&jcd={(int)開催場:D2}&hd={締切予定時刻:yyyyMMdd}");
+                        html = client.DownloadString($"{Config.GetInstance().raceDataSite}/owpc/pc/race/odds3t?rno={レース番号}&jcd={(int)開催場:D2}&hd={締切予定時刻:yyyyMMdd}");
                     }
                 }
                 var cheat = new CheatHtml(html);
@@ -1706,7 +1706,7 @@ namespace boatrace
                     using (var client = new WebClient())
                     {
                         client.Encoding = Encoding.UTF8;
-                        html = client.DownloadString($"https://boatrace.jp/owpc/pc/race/odds3f?rno={レース番号}&jcd={(int)開催場:D2}&hd={締切予定時刻:yyyyMMdd}");
+                        html = client.DownloadString($"{Config.GetInstance().raceDataSite}/owpc/pc/race/odds3f?rno={レース番号}&jcd={(int)開催場:D2}&hd={締切予定時刻:yyyyMMdd}");
                     }
                 }
                 var cheat = new CheatHtml(html);
@@ -1758,7 +1758,7 @@ namespace boatrace
                     using (var client = new WebClient())
                     {
                         client.Encoding = Encoding.UTF8;
-                        html = client.DownloadString($"https://boatrace.jp/owpc/pc/race/odds2tf?rno={レース番号}&jcd={(int)開催場:D2}&hd={締切予定時刻:yyyyMMdd}");
+                        html = client.DownloadString($"{Config.GetInstance().raceDataSite}/owpc/pc/race/odds2tf?rno={レース番号}&jcd={(int)開催場:D2}&hd={締切予定時刻:yyyyMMdd}");
                     }
                 }
                 var cheat = new CheatHtml(html);
@@ -1824,7 +1824,7 @@ namespace boatrace
                     using (var client = new WebClient())
                     {
                         client.Encoding = Encoding.UTF8;
-                        html = client.DownloadString($"https://boatrace.jp/owpc/pc/race/oddsk?rno={レース番号}&jcd={(int)開催場:D2}&hd={締切予定時刻:yyyyMMdd}");
+                        html = client.DownloadString($"{Config.GetInstance().raceDataSite}/owpc/pc/race/oddsk?rno={レース番号}&jcd={(int)開催場:D2}&hd={締切予定時刻:yyyyMMdd}");
                     }
                 }
                 var cheat = new CheatHtml(html);
@@ -1873,7 +1873,7 @@ namespace boatrace
                     using (var client = new WebClient())
                     {
                         client.Encoding = Encoding.UTF8;
-                        html = client.DownloadString($"https://boatrace.jp/owpc/pc/race/oddstf?rno={レース番号}&jcd={(int)開催場:D2}&hd={締切予定時刻:yyyyMMdd}");
+                        html = client.DownloadString($"{Config.GetInstance().raceDataSite}/owpc/pc/race/oddstf?rno={レース番号}&jcd={(int)開催場:D2}&hd={締切予定時刻:yyyyMMdd}");
                     }
                 }
                 var cheat = new CheatHtml(html);
@@ -1921,7 +1921,7 @@ namespace boatrace
                     using (var client = new WebClient())
                     {
                         client.Encoding = Encoding.UTF8;
-                        html = client.DownloadString($"https://boatrace.jp/owpc/pc/race/beforeinfo?rno={レース番号}&jcd={(int)開催場:D2}&hd={締切予定時刻:yyyyMMdd}");
+                        html = client.DownloadString($"{Config.GetInstance().raceDataSite}/owpc/pc/race/beforeinfo?rno={レース番号}&jcd={(int)開催場:D2}&hd={締切予定時刻:yyyyMMdd}");
                     }
                 }
                 var cheat = new CheatHtml(html);
@@ -2018,7 +2018,7 @@ namespace boatrace
                     using (var client = new WebClient())
                     {
                         client.Encoding = Encoding.UTF8;
-                        html = client.DownloadString($"https://boatrace.jp/owpc/pc/race/raceresult?rno={レース番号}&jcd={(int)開催場:D2}&hd={締切予定時刻:yyyyMMdd}");
+                        html = client.DownloadString($"{Config.GetInstance().raceDataSite}/owpc/pc/race/raceresult?rno={レース番号}&jcd={(int)開催場:D2}&hd={締切予定時刻:yyyyMMdd}");
                     }
                 }
                 var cheat = new CheatHtml(html);

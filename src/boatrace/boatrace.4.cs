@@ -192,7 +192,7 @@ namespace boatrace
             using (WebClient wc = new WebClient())
             {
                 wc.Encoding = Encoding.UTF8;
-                url = wc.DownloadString(string.Format(@"https://boatrace.jp/owpc/pc/race/index?hd={0}", 日付 == null ? DateTime.Now.ToString("yyyyMMdd") : 日付));
+                url = wc.DownloadString(string.Format(Config.GetInstance().raceDataSite + "/owpc/pc/race/index?hd={0}", 日付 == null ? DateTime.Now.ToString("yyyyMMdd") : 日付));
             }
 
             var cheat = new Custom.CheatHtml(url);
