@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
-using boatrace;
+using System.Text;
+using System.Xml;
 using Custom;
 using Xunit;
 
@@ -8,6 +10,74 @@ namespace boatrace.Tests
 {
     public class StorageTests
     {
+        [Fact]
+        public void CacheIsEncryptedOnDiskAndReadsBack()
+        {
+            var cache = new Cache("storage-test " + Guid.NewGuid());
+            cache.Write("{\"レース\":\"三連単\"}");
+            Assert.DoesNotContain("三連単", File.ReadAllText(cache.cachepath, Encoding.UTF8));
+            Assert.Equal("{\"レース\":\"三連単\"}", cache.Read());
+        }
+
+        [Fact]
+        public void DamagedCacheIsDroppedOnRead()
+        {
+            var cache = new Cache("storage-test " + Guid.NewGuid());
+            cache.Write("text");
+            File.WriteAllBytes(cache.cachepath, new byte[40]);
+            Assert.Null(cache.Read());
+            Assert.False(File.Exists(cache.cachepath));
+        }
+
+        [Fact]
+        public void VoteLinesAppendAndExpand()
+        {
+            var race = TestRaces.Add(new DateTime(2031, 3, 4, 15, 30, 0), JyoCode.桐生, 7);
+            var vote = new 投票(race, new 投票属性(true), new List<舟券> { new 舟券(Kachishiki.三連単, "1-2-3", 3) }, 0, null, 1.5, 200, -1);
+            new Cache(race.締切予定時刻.ToString("yyyyMMdd")).Reset();
+
+            投票.AppendLines(new List<string> { vote.ToLine() }, race.締切予定時刻);
+            var read = 投票.ExpandLines(race.締切予定時刻);
+
+            Assert.True(read.ContainsKey(vote.id));
+            Assert.Equal(投票.Status.処理待ち, read[vote.id].status);
+            Assert.Same(race, read[vote.id].race);
+            Assert.Equal(vote.tickets[0].ToString(), read[vote.id].tickets[0].ToString());
+            Assert.DoesNotContain("三連単", File.ReadAllText(new Cache(race.締切予定時刻.ToString("yyyyMMdd")).cachepath));
+        }
+
+        [Fact]
+        public void NoCodeScriptConfigSavesAndLoads()
+        {
+            var id = "NoCodeTest" + Guid.NewGuid().ToString("N");
+            var config = new NoCodeScriptConfig(Config.GetInstance(), id);
+            config.userScripts["script1"] = "venue";
+            config.userScriptsSave();
+            config.recordedIDs.Add("a");
+            config.width = 640;
+            config.recordedIDsSave();
+
+            var doc = new XmlDocument();
+            doc.Load(XmlSection.path);
+            var section = doc.DocumentElement.SelectSingleNode(id);
+            Assert.Equal("a", section.SelectSingleNode("recordedIDs").InnerText);
+            Assert.Equal("640", section.SelectSingleNode("width").InnerText);
+            Assert.Contains("script1", section.SelectSingleNode("userScripts").InnerText);
+        }
+
+        [Fact]
+        public void SettingIsWrittenToTheFile()
+        {
+            var config = Config.GetInstance();
+            config.depositReservation = "2031/03/04 09:00";
+            var doc = new XmlDocument();
+            doc.Load(XmlSection.path);
+            Assert.Equal("2031/03/04 09:00", doc.DocumentElement.SelectSingleNode("depositReservation").InnerText);
+            Assert.Equal("https://boatrace.jp", doc.DocumentElement.SelectSingleNode("raceDataSite").InnerText);
+            config.depositReservation = null;
+            Assert.Null(config.depositReservation);
+        }
+
         [Fact]
         public void BDIDSplitsBackIntoItsParts()
         {
