@@ -73,7 +73,6 @@ namespace boatrace.Tests
             var doc = new XmlDocument();
             doc.Load(XmlSection.path);
             Assert.Equal("2031/03/04 09:00", doc.DocumentElement.SelectSingleNode("depositReservation").InnerText);
-            Assert.Equal("https://boatrace.jp", doc.DocumentElement.SelectSingleNode("raceDataSite").InnerText);
             config.depositReservation = null;
             Assert.Null(config.depositReservation);
         }

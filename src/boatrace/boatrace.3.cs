@@ -1901,7 +1901,7 @@ namespace boatrace
                     var y = new Dictionary<string, データ2>();
                     for (int i = 7; i <= 12; i++)
                     {
-                        string s = i.ToString() + ""; string[] oddss = three[i - 1].Split('-');
+                        string s = (i - 6).ToString(); string[] oddss = three[i - 1].Split('-');
                         if (oddss.Length == 2 && double.TryParse(oddss[0], out var lodds) && double.TryParse(oddss[1], out var hodds))
                             y[s] = new データ2(s, lodds, hodds);
                     }
