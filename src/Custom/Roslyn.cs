@@ -451,6 +451,7 @@ namespace Custom
                                 }
                                 var pre = container.ContainsKey(GUID) ? container[GUID] : null;
                                 var rmd = container[GUID] = new AsmContainer(dt, dateOfExpiry, expire2, tmp, filepath);
+                                rmd.assembly = asm; rmd.className = className; rmd.type = asm.GetType(className);
                                 if (pre != null)
                                 {
                                     Do(pre);
