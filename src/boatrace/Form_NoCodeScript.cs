@@ -30,6 +30,7 @@ namespace boatrace
         public bool noMenu;
         public bool isRunning;
 
+        public void Prepare() { }
         public void PostMessage(int msg, int wParam, int lParam) { }
         public void SendMessage(int msg, int wParam, int lParam) { }
     }

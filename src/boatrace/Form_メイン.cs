@@ -1,9 +1,18 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Linq;
+using System.Media;
 using System.Windows.Forms;
+using Custom;
 
 namespace boatrace
 {
-    // Declared for the build only; filled by the main window issue.
-    public class Form_メイン : Form
+    /// <summary>
+    /// The main window: the day's races, the votes, the text vote, the betting site's and the
+    /// licence's state. Closing it ends the program.
+    /// </summary>
+    public class Form_メイン : MessageForm
     {
         public static Form_メイン Instance { get; private set; }
 
@@ -19,14 +28,245 @@ namespace boatrace
             UPDATE_SCRIPT_DETAIL,
         }
 
+        /// <summary>The licence option that marks a user's script.</summary>
         public const string SCRIPT = "SCRIPT";
 
-        public void PostMessage(int msg, int wParam, int lParam) { }
-        public void SendMessage(int msg, int wParam, int lParam) { }
-        public bool BootForm_レース(レース race) { return false; }
-        public void PostRescheduled() { }
-        public void PostLimitAmount() { }
-        public void 投票失敗時_再生() { }
-        public void 投票成立時_再生() { }
+        /// <summary>Posted by the kernel and the race windows when the votes changed.</summary>
+        const int VOTES_CHANGED = 9002;
+        const int RESCHEDULED = 9003;
+        const int LIMIT_AMOUNT = 9004;
+
+        readonly DataGridView raceGrid = new DataGridView();
+        readonly DataGridView voteGrid = new DataGridView();
+        readonly DataGridView licenseGrid = new DataGridView();
+        readonly TextBox voteText = new TextBox();
+        readonly Button voteButton = new Button();
+        readonly Label voteMessage = new Label();
+        readonly Button deleteAllButton = new Button();
+        readonly ComboBox deleteStatus = new ComboBox();
+        readonly Button deleteStatusButton = new Button();
+        readonly ToolStripStatusLabel teleboatLabel = new ToolStripStatusLabel();
+        readonly ToolStripStatusLabel limitLabel = new ToolStripStatusLabel();
+        readonly ToolStripStatusLabel depositLabel = new ToolStripStatusLabel();
+        readonly ToolStripStatusLabel modeLabel = new ToolStripStatusLabel();
+        readonly Label scriptLabel = new Label();
+        bool licenseJudged = false;
+
+        public Form_メイン()
+        {
+            Text = "ボートレース";
+            Size = new Size(1200, 800);
+
+            var menu = new MenuStrip();
+            menu.Items.Add(new ToolStripMenuItem("ノーコードスクリプト", null, (s, e) => Form_NoCodeScript.GetInstance().Show()));
+
+            var status = new StatusStrip();
+            status.Items.AddRange(new ToolStripItem[] { modeLabel, teleboatLabel, limitLabel, depositLabel });
+
+            Grid(raceGrid, "時刻", "場", "R", "1号艇", "2号艇", "3号艇", "4号艇", "5号艇", "6号艇");
+            raceGrid.Columns.Insert(0, new DataGridViewTextBoxColumn { Name = "投票", Width = 20 });
+            raceGrid.Columns.Insert((int)USR_VAR.STATUS, new DataGridViewCheckBoxColumn { Name = "注目", Width = 40 });
+            raceGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = "race", Visible = false });
+            raceGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = "締切", Visible = false });
+            raceGrid.CellDoubleClick += (s, e) =>
+            {
+                if (0 <= e.RowIndex) BootForm_レース((レース)raceGrid.Rows[e.RowIndex].Cells[(int)USR_VAR.RACES].Value);
+            };
+
+            Grid(voteGrid, "状態", "レース", "買い目", "金額", "払戻", "コメント");
+            Grid(licenseGrid, "ライセンス", "状態", "期限");
+            licenseGrid.Dock = DockStyle.Fill;
+
+            voteText.Multiline = true;
+            voteText.ScrollBars = ScrollBars.Vertical;
+            voteText.Dock = DockStyle.Fill;
+            voteButton.Text = "投票登録";
+            voteButton.Click += (s, e) => 文字投票();
+            deleteAllButton.Text = "全削除";
+            deleteAllButton.Click += (s, e) => { レース情報.GetInstance().DeleteVotingCandidate(); 投票一覧(); };
+            deleteStatus.DropDownStyle = ComboBoxStyle.DropDownList;
+            deleteStatus.Items.AddRange(Enum.GetValues(typeof(投票.Status)).Cast<object>().Where(x => (投票.Status)x != 投票.Status.削除).ToArray());
+            deleteStatus.SelectedIndex = 0;
+            deleteStatusButton.Text = "状態で削除";
+            deleteStatusButton.Click += (s, e) => { レース情報.GetInstance().DeleteVotingCandidate((投票.Status)deleteStatus.SelectedItem); 投票一覧(); };
+            voteMessage.AutoSize = true;
+            voteMessage.ForeColor = Color.DarkRed;
+            scriptLabel.AutoSize = true;
+
+            var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
+            buttons.Controls.AddRange(new Control[] { voteButton, deleteAllButton, deleteStatus, deleteStatusButton, voteMessage });
+            var textPanel = new Panel { Dock = DockStyle.Bottom, Height = 150 };
+            textPanel.Controls.Add(voteText);
+            textPanel.Controls.Add(buttons);
+
+            var right = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
+            right.Panel1.Controls.Add(voteGrid);
+            right.Panel2.Controls.Add(licenseGrid);
+            right.Panel2.Controls.Add(new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Controls = { new Label { Text = "スクリプト:", AutoSize = true }, scriptLabel } });
+            right.Panel2.Controls.Add(textPanel);
+
+            var split = new SplitContainer { Dock = DockStyle.Fill };
+            Load += (s, e) => { split.SplitterDistance = ClientSize.Width * 11 / 20; right.SplitterDistance = right.Height / 2; };
+            split.Panel1.Controls.Add(raceGrid);
+            split.Panel2.Controls.Add(right);
+
+            Controls.Add(split);
+            Controls.Add(status);
+            Controls.Add(menu);
+            MainMenuStrip = menu;
+
+            Instance = this;
+            レース.SendRescheduled = PostRescheduled;
+            FormClosed += (s, e) => { if (Instance == this) Instance = null; };
+            HandleCreated += (s, e) =>
+            {
+                PostRescheduled();
+                PostMessage((int)MSG.MODE_CHANGED, 0, 0);
+                PostMessage((int)MSG.UPDATE_VOTING_STAND_BY_LIST, 0, 0);
+                PostMessage((int)MSG.TELEBOAT, 0, 0);
+                PostLimitAmount();
+                PostMessage((int)MSG.UPDATE_SCRIPT_DETAIL, 0, 0);
+                if (レース情報.GetInstance().userhandler != null) PostMessage((int)MSG.UPDATE_BET_TABBING, 0, 0);
+            };
+        }
+
+        static void Grid(DataGridView grid, params string[] columns)
+        {
+            grid.Dock = DockStyle.Fill;
+            grid.AllowUserToAddRows = false;
+            grid.AllowUserToDeleteRows = false;
+            grid.ReadOnly = true;
+            grid.RowHeadersVisible = false;
+            grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
+            grid.ShowCellToolTips = true;
+            foreach (var column in columns) grid.Columns.Add(column, column);
+        }
+
+        protected override void OnMessage(int msg, int wParam, int lParam)
+        {
+            var kernel = レース情報.GetInstance();
+            switch (msg)
+            {
+                case RESCHEDULED:
+                    kernel.レースリスト(raceGrid.Rows);
+                    raceGrid.Sort(raceGrid.Columns[(int)USR_VAR.抜かれかた], System.ComponentModel.ListSortDirection.Ascending);
+                    break;
+                case LIMIT_AMOUNT:
+                    limitLabel.Text = $"限度額 {kernel.currentBetLimitAmount} 購入可能 {kernel.purchasableBetCount}";
+                    break;
+                case VOTES_CHANGED:
+                case (int)MSG.UPDATE_VOTING_STAND_BY_LIST:
+                    投票一覧();
+                    break;
+                case (int)MSG.TELEBOAT:
+                    var teleboat = TELEBOAT.GetInstance();
+                    teleboatLabel.Text = teleboat.manager.Count == 0 ? "投票サイト 未接続" : $"投票サイト 接続 {teleboat.manager.Count}";
+                    break;
+                case (int)MSG.INPUT_DEPOSITING_START:
+                    depositLabel.Text = "入金中";
+                    break;
+                case (int)MSG.INPUT_DEPOSITING_END:
+                    depositLabel.Text = kernel.入金結果 ?? "入金完了";
+                    break;
+                case (int)MSG.MODE_CHANGED:
+                    modeLabel.Text = BrivoNia.isAuthOK ? "実投票モード" : "テスト投票モード";
+                    break;
+                case (int)MSG.UPDATE_BET_TABBING:
+                    licenseGrid.Rows.Clear();
+                    LicenseJudge.ShowLicense(licenseGrid);
+                    if (!licenseJudged)
+                    {
+                        licenseJudged = true;
+                        ライセンス通知();
+                    }
+                    break;
+                case (int)MSG.NOCODE_SCRIPT_START:
+                    Form_NoCodeScript.GetInstance().Prepare();
+                    break;
+                case (int)MSG.UPDATE_SCRIPT_DETAIL:
+                    scriptLabel.Text = string.Join(" ", Script.スクリプト一覧());
+                    break;
+            }
+        }
+
+        void ライセンス通知()
+        {
+            LicenseJudge.Judge(out bool toBrowser, out bool toDialogAfter, out bool toDialogBefore,
+                out bool toAddonBrowser, out bool toAddonDialogAfter, out bool toAddonDialogBefore);
+            if (toBrowser || toAddonBrowser)
+            {
+                try
+                {
+                    Process.Start(Config.GetInstance().licenseServer);
+                }
+                catch (Exception e)
+                {
+                    AppUtil.Put(AppUtil.caution, $"{Config.GetInstance().licenseServer} {e.Message}");
+                }
+            }
+            if (toDialogAfter) MessageBox.Show(this, "ライセンスの期限が切れています。", Text);
+            if (toDialogBefore) MessageBox.Show(this, "ライセンスの期限が近づいています。", Text);
+            if (toAddonDialogAfter) MessageBox.Show(this, "アドオンのライセンスの期限が切れています。", Text);
+            if (toAddonDialogBefore) MessageBox.Show(this, "アドオンのライセンスの期限が近づいています。", Text);
+        }
+
+        void 投票一覧()
+        {
+            voteGrid.Rows.Clear();
+            foreach (var v in レース情報.GetInstance().GetVotingCandidate(null).Values.OrderBy(v => v.voteTime))
+            {
+                string tickets = string.IsNullOrEmpty(v.funcname)
+                    ? string.Join(" ", v.tickets.Select(t => $"{t.kachishiki} {t.kumiban}"))
+                    : $"スクリプト:{v.funcname}";
+                int row = voteGrid.Rows.Add(v.status, $"{v.race.開催場} {v.race.レース番号}R {v.race.締切予定時刻:HH:mm}", tickets, v.amount * 100, v.refund, v.comment);
+                voteGrid.Rows[row].Cells[5].ToolTipText = v.toolTip;
+            }
+        }
+
+        /// <summary>
+        /// Adds the votes the text gives; on a syntax error shows why and selects where.
+        /// </summary>
+        void 文字投票()
+        {
+            var kernel = レース情報.GetInstance();
+            int length = kernel.ParseVote(true, voteText.Text, out var votes, out int lineNo, out int fieldNo, out int columnNo, out string message);
+            if (length < 0)
+            {
+                kernel.AddCandidate(votes);
+                voteMessage.Text = $"{votes.Count}件登録";
+                投票一覧();
+                return;
+            }
+            voteMessage.Text = message;
+            if (lineNo < voteText.Lines.Length)
+            {
+                string line = voteText.Lines[lineNo];
+                voteText.Select(voteText.GetFirstCharIndexFromLine(lineNo) + line.Length - line.TrimStart().Length + columnNo, length);
+            }
+            voteText.Focus();
+        }
+
+        public bool BootForm_レース(レース race)
+        {
+            if (race == null) return false;
+            if (race.form != null)
+            {
+                race.form.Activate();
+                return true;
+            }
+            var form = new Form_レース(race, this);
+            race.form = form;
+            form.FormClosed += (s, e) => race.form = null;
+            form.Show();
+            return true;
+        }
+
+        public void PostRescheduled() => PostMessage(RESCHEDULED, 0, 0);
+
+        public void PostLimitAmount() => PostMessage(LIMIT_AMOUNT, 0, 0);
+
+        public void 投票失敗時_再生() => SystemSounds.Hand.Play();
+
+        public void 投票成立時_再生() => SystemSounds.Asterisk.Play();
     }
 }

@@ -22,6 +22,7 @@ namespace boatrace
         public VoteMethod votemethod;
         public Kachishiki kachishiki;
 
+        public Form_レース(レース race, Form_メイン form_メイン) { this.race = race; this.form_メイン = form_メイン; }
         public void PostMessage(int msg, int wParam, int lParam) { }
         public void DefaultCellStyle初期化(out DataGridViewCellStyle defaultCellStyle, out DataGridViewCellStyle selectCellStyle, out DataGridViewCellStyle redSelectCellStyle, out DataGridViewCellStyle enableCellStyle, out DataGridViewCellStyle disableCellStyle)
         {

@@ -2210,9 +2210,9 @@ namespace boatrace
                                 return lexer.LastField(out lineNo, out fieldNo, out columnNo);
                             }
                             tickets = new List<舟券>();
-                            isTest = true;
                         }
-                        break;
+                        isTest = true;
+                        continue;
                     case "実投票":
                         if (0 < tickets.Count)
                         {
@@ -2222,9 +2222,9 @@ namespace boatrace
                                 return lexer.LastField(out lineNo, out fieldNo, out columnNo);
                             }
                             tickets = new List<舟券>();
-                            isTest = false;
                         }
-                        break;
+                        isTest = false;
+                        continue;
                 }
                 JyoCode jyoCode = BoatDef.ToJyoCode(token);
                 if (jyoCode != JyoCode.不明 || token == "すべて")

@@ -19,6 +19,7 @@ namespace boatrace
         {
             public void Enqueue(Client client) { }
             public void Dequeue(Client client) { }
+            public int Count { get { return 0; } }
         }
 
         public readonly object loginSync = new object();
