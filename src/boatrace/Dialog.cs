@@ -306,9 +306,9 @@ namespace boatrace
 			{
 				racerGridView.Columns[7].Width = 150;
 				racerGridView.Columns[8].Visible = false;
-				racerGridView.Columns[8].Width = 0;
+				racerGridView.Columns[8].Width = racerGridView.Columns[8].MinimumWidth;
 				racerGridView.Columns[9].Visible = false;
-				racerGridView.Columns[9].Width = 0;
+				racerGridView.Columns[9].Width = racerGridView.Columns[9].MinimumWidth;
 			}
 			// Row 6 is shown only with the formation layout; _Init subtracts it from the height
 			// when hidden.

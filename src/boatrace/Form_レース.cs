@@ -31,7 +31,7 @@ namespace boatrace
         public Kachishiki kachishiki = Kachishiki.三連単;
 
         /// <summary>Whether the race's pre-race information is in.</summary>
-        public bool 直前情報 => race.直前情報確定;
+        public bool 直前情報 => race.スタート展示 != null && race.事前気象情報 != null;
 
         /// <summary>Reserved voting: combinations without odds yet can be picked.</summary>
         public bool 予約投票 => checkBox_予約投票.Checked;
@@ -48,6 +48,7 @@ namespace boatrace
         readonly CheckBox checkBox_予約投票 = new CheckBox();
         readonly Button button_投票 = new Button();
         readonly Label label_候補 = new Label();
+        Button button_直前情報;
         readonly Timer timer = new Timer { Interval = 60000 };
         Control[] voteControls;
 
@@ -91,6 +92,7 @@ namespace boatrace
                 ("スクリプト", () => new Page_スクリプト(this)), ("投票結果", () => new Page_投票結果(this)) })
             {
                 var button = new Button { Text = item.Item1, AutoSize = true };
+                if (item.Item1 == "直前情報") button_直前情報 = button;
                 button.Click += (s, e) => ShowPage(item.Item2);
                 selector.Controls.Add(button);
             }
@@ -186,10 +188,12 @@ namespace boatrace
             page = create();
             checkBox_差分.Visible = page is Page_組番投票;
             page.Update(255);
+            Invalidate(true);
         }
 
         void レース表示()
         {
+            button_直前情報.Enabled = 直前情報;
             label_レース.Text = $"{race.開催場} {race.レース番号}R  {race.タイトル名} {race.日次}  {race.締切予定時刻:yyyy/MM/dd} 締切 {race.締切予定時刻:HH:mm}{(race.中止 ? " 中止" : null)}";
         }
 

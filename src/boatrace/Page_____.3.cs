@@ -80,7 +80,7 @@ namespace boatrace
 			this.dataGridView_投票.Columns[5].Visible = false;
 			this.dataGridView_投票.Columns[6].HeaderText = "チケット";
 			// Column 6 is read by index in Update and CurrentCellChanged, so it must stay last.
-			this.dataGridView_投票.Columns[6].Width = 0;
+			this.dataGridView_投票.Columns[6].Width = this.dataGridView_投票.Columns[6].MinimumWidth;
 			this.dataGridView_投票.Columns[6].Visible = false;
 
 			Font gridFont = this.dataGridView_投票.Font;
@@ -327,6 +327,8 @@ namespace boatrace
 		/// </summary>
 		public override void Dispose()
 		{
+			// Removing the grids may move their current cell; the handlers ignore that from here on.
+			this.ontheway = true;
 			if (this.dataGridView_投票 != null)
 			{
 				parent.Controls.Remove(this.dataGridView_投票);
