@@ -56,6 +56,7 @@ namespace boatrace
             { nameof(raceDataSite), "https://boatrace.jp" },
             { nameof(licenseServer), BrivoNia.defaultDomain },
             { nameof(authInfos), "" },
+            { nameof(bettingSite), "" },
         };
 
         private Config() : base(null, "boatrace")
@@ -122,6 +123,10 @@ namespace boatrace
         /// </summary>
         public string raceDataSite => Get(nameof(raceDataSite));
         public string licenseServer => Get(nameof(licenseServer));
+        /// <summary>
+        /// The betting site's address; empty, no worker can log in.
+        /// </summary>
+        public string bettingSite => Get(nameof(bettingSite));
 
         /// <summary>
         /// The betting accounts: one line each, KanyusyaNo,AnsyoNo,PassWord[,BetPassword].
