@@ -37,6 +37,7 @@ public class テスト本命 : ImitationScript
             var path = Path.Combine(Path.GetTempPath(), "boatrace-script-" + Guid.NewGuid() + ".cs");
             File.WriteAllText(path, Source);
             Assert.Null(Script.コンパイル(out Assembly asm, path, true));
+            File.Delete(path);
             Script.登録(asm);
             return true;
         });
@@ -83,6 +84,7 @@ public class テスト本命 : ImitationScript
             var path = Path.Combine(Path.GetTempPath(), "boatrace-broken-" + Guid.NewGuid() + ".cs");
             File.WriteAllText(path, "public class X : boatrace.ImitationScript { }");
             Assert.NotNull(Script.コンパイル(out Assembly asm, path, false));
+            File.Delete(path);
             Assert.Null(asm);
         }
 
@@ -123,10 +125,13 @@ public class {className}
             userhandler.Do(null, null);
             listener.Join(5000);
             userhandler.Dispose();
+            var hooked = File.Exists(marker) ? File.ReadAllText(marker) : null;
+            bool expiredRan = File.Exists(expiredMarker);
+            Directory.Delete(folder, true);
 
-            Assert.Equal(race.レースコード, File.ReadAllText(marker));
+            Assert.Equal(race.レースコード, hooked);
             // Its licence refused, the add-on that takes three parameters stays unconstructed.
-            Assert.False(File.Exists(expiredMarker));
+            Assert.False(expiredRan);
         }
     }
 }
