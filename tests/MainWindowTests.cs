@@ -69,6 +69,25 @@ namespace boatrace.Tests
         }
 
         [Fact]
+        public void VotesReadBackGetTheirVoteTime()
+        {
+            var race = TomorrowsRaces().First(r => r.レース番号 == 5);
+            var kernel = レース情報.GetInstance();
+            kernel.DeleteVotingCandidate();
+            var vote = new 投票(race, new 投票属性(true), new List<舟券> { new 舟券(Kachishiki.三連単, "1-2-3", 1) }, 0, null, 0, 10000);
+            kernel.AddCandidate(new List<投票> { vote });
+            // As a vote read back from the day's file stands before the window takes it.
+            vote.voteTime = DateTime.MinValue;
+            using (var window = new WindowHost<Form_メイン>(() => new Form_メイン()))
+            {
+                window.Do(f => f.PostMessage((int)Form_メイン.MSG.UPDATE_VOTING_STAND_BY_LIST, 0, 0));
+                window.Settle();
+            }
+            Assert.NotEqual(DateTime.MinValue, vote.voteTime);
+            kernel.DeleteVotingCandidate();
+        }
+
+        [Fact]
         public void BadRaceNumberIsShownWhereItStands()
         {
             var race = TomorrowsRaces().First();

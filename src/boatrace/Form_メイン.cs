@@ -150,12 +150,18 @@ namespace boatrace
                 case RESCHEDULED:
                     kernel.レースリスト(raceGrid.Rows);
                     raceGrid.Sort(raceGrid.Columns[(int)USR_VAR.抜かれかた], System.ComponentModel.ListSortDirection.Ascending);
+                    // Deadlines moved, so do the times of the waiting votes.
+                    kernel.RecalcVoteTime();
                     break;
                 case LIMIT_AMOUNT:
                     limitLabel.Text = $"限度額 {kernel.currentBetLimitAmount} 購入可能 {kernel.purchasableBetCount}";
                     break;
-                case VOTES_CHANGED:
                 case (int)MSG.UPDATE_VOTING_STAND_BY_LIST:
+                    // Votes read back from the day's file get their vote times here.
+                    kernel.RecalcVoteTime();
+                    投票一覧();
+                    break;
+                case VOTES_CHANGED:
                     投票一覧();
                     break;
                 case (int)MSG.TELEBOAT:
