@@ -60,6 +60,19 @@ public class テスト本命 : ImitationScript
         }
 
         [Fact]
+        public void TextVoteNamesAScript()
+        {
+            Assert.True(registered.Value);
+            var race = MainWindowTests.TomorrowsRaces().First(r => r.レース番号 == 7);
+            var kernel = レース情報.GetInstance();
+            Assert.Equal(-1, kernel.ParseVote(true, $"{race.開催場} 7R テスト本命", out var votes, out _, out _, out _, out string message));
+            Assert.Equal("テスト本命", votes.Single().funcname);
+            Assert.Same(race, votes.Single().race);
+            Assert.NotEqual(-1, kernel.ParseVote(true, $"{race.開催場} 7R 知らない", out votes, out _, out _, out _, out message));
+            Assert.Contains("知らない", message);
+        }
+
+        [Fact]
         public void ThrowingScriptGivesItsMessage()
         {
             Assert.True(registered.Value);
