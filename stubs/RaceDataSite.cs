@@ -334,7 +334,15 @@ namespace StandIns
                 page.Append($"<td class=\"is-lineH2\">{local:0.00}<br />{Math.Min(99.9, local * 6.5):0.00}<br />{Math.Min(99.9, local * 9):0.00}</td>\n");
                 page.Append($"<td class=\"is-lineH2\">{random.Next(10, 70)}<br />{random.Next(2500, 5000) / 100.0:0.00}<br />{random.Next(4000, 6500) / 100.0:0.00}</td>\n");
                 page.Append($"<td class=\"is-lineH2\">{random.Next(10, 70)}<br />{random.Next(2500, 5000) / 100.0:0.00}<br />{random.Next(4000, 6500) / 100.0:0.00}</td>\n");
-                page.Append("</tr></tbody>\n");
+                // This meeting's earlier races: the race and lane, then rows of course, start
+                // timing and finish.
+                var earlier = Enumerable.Range(0, 2).Select(n => new { rno = random.Next(1, 13), lane = random.Next(1, 7), st = random.Next(5, 30) / 100.0, finish = random.Next(1, 7) }).ToList();
+                page.Append("<td rowspan=\"4\"></td>");
+                foreach (var e in earlier) page.Append($"<td class=\"is-boatColor{e.lane}\">{e.rno}</td>");
+                page.Append($"<td rowspan=\"4\"><a href=\"/owpc/pc/race/racelist?rno={race.rno}&amp;jcd={race.jcd:D2}\">{race.rno}R</a></td></tr>\n");
+                page.Append("<tr>" + string.Concat(earlier.Select(e => $"<td>{e.lane}</td>")) + "</tr>\n");
+                page.Append("<tr>" + string.Concat(earlier.Select(e => $"<td>{e.st:.00}</td>")) + "</tr>\n");
+                page.Append("<tr>" + string.Concat(earlier.Select(e => $"<td>{e.finish}</td>")) + "</tr></tbody>\n");
             }
             page.Append("</table></body></html>\n");
             return page.ToString();

@@ -59,7 +59,11 @@ namespace boatrace.Tests
             Assert.NotNull(race.Download予想());
             Assert.Equal(5, race.予想フォーカス.Count);
             Assert.Equal(race.選手s[race.予想フォーカス[0][0] - '1'], race.印s["◎"]);
-            Assert.All(race.選手s, r => Assert.True(0 < r.全国勝率 && 0 < r.体重));
+            Assert.All(race.選手s, r => Assert.True(0 < r.全国勝率 && 0 < r.体重 && r.今節結果.Count == 2));
+            race.CacheWrite();
+            var again = new レース(race.締切予定時刻, race.開催場, race.レース番号);
+            again.CacheRead();
+            Assert.Equal(race.選手s.Select(r => r.全国勝率), again.選手s.Select(r => r.全国勝率));
         }
 
         [Fact]
