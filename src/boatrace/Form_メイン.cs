@@ -58,7 +58,7 @@ namespace boatrace
             Size = new Size(1200, 800);
 
             var menu = new MenuStrip();
-            menu.Items.Add(new ToolStripMenuItem("ノーコードスクリプト", null, (s, e) => Form_NoCodeScript.GetInstance().Show()));
+            menu.Items.Add(new ToolStripMenuItem("ノーコードスクリプト", null, (s, e) => { Form_NoCodeScript.GetInstance().Show(); Form_NoCodeScript.GetInstance().Activate(); }));
 
             var status = new StatusStrip();
             status.Items.AddRange(new ToolStripItem[] { modeLabel, teleboatLabel, limitLabel, depositLabel });
