@@ -166,7 +166,11 @@ namespace boatrace
             条件クリア();
             listBox_スクリプト.Items.Clear();
             listBox_スクリプト.Items.AddRange(localConfig.userScripts.Keys.Cast<object>().ToArray());
+            スクリプト一覧更新();
         }
+
+        /// <summary>The main window lists the script names, these included.</summary>
+        static void スクリプト一覧更新() => Form_メイン.Instance?.PostMessage((int)Form_メイン.MSG.UPDATE_SCRIPT_DETAIL, 0, 0);
 
         void 条件クリア()
         {
@@ -204,6 +208,7 @@ namespace boatrace
             }).ToList();
             localConfig.userScriptsSave();
             if (!listBox_スクリプト.Items.Contains(name)) listBox_スクリプト.Items.Add(name);
+            スクリプト一覧更新();
         }
 
         void 削除()
@@ -213,6 +218,7 @@ namespace boatrace
             localConfig.userScriptsSave();
             listBox_スクリプト.Items.Remove(name);
             条件クリア();
+            スクリプト一覧更新();
         }
 
         /// <summary>The script's conditions: kind, key and text.</summary>

@@ -132,12 +132,9 @@ namespace boatrace
 
         static void Grid(DataGridView grid, params string[] columns)
         {
+            ControlUtil.DefaultSetting(grid);
             grid.Dock = DockStyle.Fill;
-            grid.AllowUserToAddRows = false;
-            grid.AllowUserToDeleteRows = false;
             grid.ReadOnly = true;
-            grid.RowHeadersVisible = false;
-            grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             grid.ShowCellToolTips = true;
             foreach (var column in columns) grid.Columns.Add(column, column);
         }
