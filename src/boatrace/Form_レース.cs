@@ -123,7 +123,7 @@ namespace boatrace
             button_候補.Text = "候補へ";
             button_候補.Location = new Point(870, candidateGridView.Bottom + 6);
             button_候補.Enabled = false;
-            button_候補.Click += (s, e) => page?.Candidate(candidateGridView, (int)numericUpDown_金額.Value);
+            button_候補.Click += (s, e) => { page?.Candidate(candidateGridView, (int)numericUpDown_金額.Value); Invalidate(true); };
             radioButton_テスト.Text = "テスト投票";
             radioButton_テスト.Checked = true;
             radioButton_テスト.Location = new Point(790, candidateGridView.Bottom + 40);
@@ -202,6 +202,7 @@ namespace boatrace
             if (msg != UPDATE) return;
             レース表示();
             page?.Update(wParam);
+            Invalidate(true);
         }
 
         public void DefaultCellStyle初期化(out DataGridViewCellStyle defaultCellStyle, out DataGridViewCellStyle selectCellStyle, out DataGridViewCellStyle redSelectCellStyle, out DataGridViewCellStyle enableCellStyle, out DataGridViewCellStyle disableCellStyle)
@@ -287,6 +288,8 @@ namespace boatrace
             foreach (var cell in cells) cell.Style = select ? selectCellStyle : enableCellStyle;
             if (page is Page_人気順) page.Update(255);
             else Recalculation();
+            // Cells restyled in code are repainted (Mono's grid does not on its own).
+            Invalidate(true);
         }
 
         public void 組番投票初期化(out DataGridViewCellStyle redCellStyle, out CheckBox checkBox_差分, out DataGridView racerGridView, out DataGridView oddsDataGrid_3, out DataGridView oddsDataGrid_2)
@@ -318,6 +321,7 @@ namespace boatrace
             if (e.RowIndex < 0 || e.ColumnIndex < 0 || !(page is Page_組番投票 voting)) return;
             if (grid[e.ColumnIndex, e.RowIndex].Style == disableCellStyle) return;
             投票許可(voting.oddsDataGrid_CellContentClick(e.RowIndex, e.ColumnIndex, grid));
+            grid.Invalidate();
         }
 
         public void 人気順初期化(out DataGridView racerGridView, out DataGridView popularityGridView, out DataGridViewCellStyle orderCellStyle, out DataGridViewCellStyle oddsCellStyle, out DataGridViewCellStyle redOddsCellStyle)
@@ -354,6 +358,7 @@ namespace boatrace
             combination.Style = selected ? enableCellStyle : selectCellStyle;
             odds.Style = selected ? (red ? redOddsCellStyle : oddsCellStyle) : (red ? redSelectCellStyle : selectCellStyle);
             投票許可(popularityGridView.Rows.Cast<DataGridViewRow>().SelectMany(r => r.Cells.Cast<DataGridViewCell>()).Any(c => c.Style == selectCellStyle));
+            popularityGridView.Invalidate();
         }
 
         /// <summary>
