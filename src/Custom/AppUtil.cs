@@ -134,9 +134,35 @@ namespace Custom
             return wc.ResponseHeaders == null ? null : wc.ResponseHeaders[HttpResponseHeader.SetCookie];
         }
 
+        /// <summary>
+        /// Whether the program runs in a remote session or on a virtual machine: on Windows WMI's
+        /// computer system names a hypervisor or reports one present, on Unix /proc/cpuinfo has
+        /// the hypervisor flag.
+        /// </summary>
         public static bool IsRemoteOrVirtual()
         {
-            return SystemInformation.TerminalServerSession;
+            if (SystemInformation.TerminalServerSession) return true;
+            try
+            {
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                {
+                    return File.ReadLines("/proc/cpuinfo").Any(line => line.StartsWith("flags") && line.Split().Contains("hypervisor"));
+                }
+                using (var searcher = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystem"))
+                {
+                    foreach (var mo in searcher.Get())
+                    {
+                        string names = $"{mo["Manufacturer"]} {mo["Model"]}".ToLowerInvariant();
+                        if (new[] { "virtual", "vmware", "kvm", "qemu", "xen", "bochs", "parallels" }.Any(names.Contains)) return true;
+                        // Windows before 8 has no HypervisorPresent; the names above were read first.
+                        if (mo["HypervisorPresent"] is bool present && present) return true;
+                    }
+                }
+            }
+            catch
+            {
+            }
+            return false;
         }
 
         public static void ThrowException(Exception e)
