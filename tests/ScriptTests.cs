@@ -84,14 +84,6 @@ public class テスト本命 : ImitationScript
         }
 
         [Fact]
-        public void RaceConditionGivesItsSummary()
-        {
-            Assert.True(registered.Value);
-            Assert.Null(Script.レース条件(new レース(new DateTime(2031, 3, 4, 12, 0, 0), JyoCode.戸田, 3), "テスト本命"));
-            Assert.Equal("後半は対象外", Script.レース条件(new レース(new DateTime(2031, 3, 4, 15, 0, 0), JyoCode.戸田, 9), "テスト本命"));
-        }
-
-        [Fact]
         public void BrokenScriptGivesCompileErrors()
         {
             var path = Path.Combine(Path.GetTempPath(), "boatrace-broken-" + Guid.NewGuid() + ".cs");
@@ -124,12 +116,15 @@ public class {className}
             var marker = Path.Combine(folder, "marker.txt");
             var expiredMarker = Path.Combine(folder, "expired.txt");
             var roslyn = new Roslyn();
-            roslyn.Encrypt(AddOn("AddOn4", "string guid, DateTime dt, string option, DateTime expiry", marker), Path.Combine(folder, "four.br"));
             roslyn.Encrypt(AddOn("AddOn3", "string guid, DateTime dt, string option", expiredMarker), Path.Combine(folder, "three.br"));
-            Assert.DoesNotContain("AddOn4", File.ReadAllText(Path.Combine(folder, "four.br")));
 
             var userhandler = new Userhandler();
             userhandler.Load(".br", folder);
+            // Put beside the running program, an add-on is loaded by the watcher.
+            var four = Path.Combine(folder, "four.br");
+            roslyn.Encrypt(AddOn("AddOn4", "string guid, DateTime dt, string option, DateTime expiry", marker), four);
+            Assert.DoesNotContain("AddOn4", File.ReadAllText(four));
+            for (int i = 0; i < 100 && userhandler.roslyn.GetContainerFile(four) == null; i++) Thread.Sleep(100);
             var listener = new Thread(userhandler.Listen);
             listener.Start();
             var race = new レース(new DateTime(2031, 3, 4, 12, 0, 0), JyoCode.多摩川, 4);

@@ -24,11 +24,14 @@ namespace Custom
         {
             if (ext != null)
             {
+                // "." is watched on Windows and under Mono alike, and the files read at start then
+                // have the paths that the watcher reports, so a removed one is dropped.
+                if (string.IsNullOrEmpty(folder)) folder = ".";
                 foreach (var asmc in roslyn.LoadScript(ext, folder))
                     roslyn.Do(asmc);
                 // The watcher exists only when ext is non-null, and Dispose checks for that.
                 watcher = new FileSystemWatcher();
-                watcher.Path = String.Format(".\\");
+                watcher.Path = folder;
                 watcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName;
                 // For example, ext ".cs" gives the filter "*.cs".
                 watcher.Filter = "*" + ext;
