@@ -37,9 +37,9 @@ namespace boatrace.Tests
             {
                 window.Do(f => f.PostRescheduled());
                 window.Settle();
-                var grid = window.Field<DataGridView>("raceGrid");
+                var grid = window.Field<DataGridView>("dataGridView_レース");
                 var shown = window.Do(f => grid.Rows.Cast<DataGridViewRow>().Select(r => (レース)r.Cells[(int)USR_VAR.RACES].Value).ToList());
-                Assert.Subset(new HashSet<レース>(races), new HashSet<レース>(shown));
+                Assert.Superset(new HashSet<レース>(races), new HashSet<レース>(shown));
                 var first = races.First();
                 var row = window.Do(f => grid.Rows.Cast<DataGridViewRow>().First(r => r.Cells[(int)USR_VAR.RACES].Value == first));
                 Assert.Equal(first.選手s[0].氏名, window.Do(f => row.Cells[4].Value));
@@ -55,13 +55,13 @@ namespace boatrace.Tests
             kernel.DeleteVotingCandidate();
             using (var window = new WindowHost<Form_メイン>(() => new Form_メイン()))
             {
-                window.Do(f => window.Field<TextBox>("voteText").Text = $"{race.開催場} 3R 1-2-3 ¥200");
-                window.Do(f => window.Field<Button>("voteButton").PerformClick());
+                window.Do(f => window.Field<TextBox>("textBox_投票").Text = $"{race.開催場} 3R 1-2-3 ¥200");
+                window.Do(f => window.Field<Button>("button_投票登録").PerformClick());
                 var vote = kernel.GetVotingCandidate(race).Values.Single();
                 Assert.Equal(投票.Status.処理待ち, vote.status);
                 Assert.True(vote.属性.isテスト);
                 Assert.Equal("1-2-3", vote.tickets.Single().kumiban);
-                var grid = window.Field<DataGridView>("voteGrid");
+                var grid = window.Field<DataGridView>("dataGridView_投票");
                 Assert.Equal(投票.Status.処理待ち, window.Do(f => grid.Rows[0].Cells[0].Value));
                 Assert.Equal(200, window.Do(f => grid.Rows[0].Cells[3].Value));
             }
@@ -93,11 +93,11 @@ namespace boatrace.Tests
             var race = TomorrowsRaces().First();
             using (var window = new WindowHost<Form_メイン>(() => new Form_メイン()))
             {
-                var text = window.Field<TextBox>("voteText");
+                var text = window.Field<TextBox>("textBox_投票");
                 string source = $"テスト\r\n  {race.開催場} 13R 1-2-3 ¥200";
                 window.Do(f => text.Text = source);
-                window.Do(f => window.Field<Button>("voteButton").PerformClick());
-                Assert.Equal("レース番号の指定が不正です", window.Do(f => window.Field<Label>("voteMessage").Text));
+                window.Do(f => window.Field<Button>("button_投票登録").PerformClick());
+                Assert.Equal("レース番号の指定が不正です", window.Do(f => window.Field<Label>("label_メッセージ").Text));
                 Assert.Equal(source.IndexOf("13R"), window.Do(f => text.SelectionStart));
                 Assert.Equal(3, window.Do(f => text.SelectionLength));
             }

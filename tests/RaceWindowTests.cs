@@ -43,6 +43,8 @@ namespace boatrace.Tests
             using (var window = new WindowHost<Form_レース>(() => new Form_レース(race, null)))
             {
                 window.Settle();
+                // The bar of boxes and page buttons ends above the pages.
+                Assert.True(window.Do(f => f.Controls.OfType<FlowLayoutPanel>().First().Bottom <= f.subGridTop));
                 var grid = PageField<DataGridView>(window.Field<Page>("page"), "dataGridView");
                 var texts = window.Do(f => grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[1].Value)).ToList());
                 foreach (var racer in race.選手s) Assert.Contains(texts, t => t.StartsWith(racer.氏名));
@@ -67,6 +69,7 @@ namespace boatrace.Tests
                 window.Do(f => window.Field<Button>("button_候補").PerformClick());
                 var candidates = window.Field<DataGridView>("candidateGridView");
                 Assert.Contains("1-2-3", window.Do(f => candidates.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[1].Value).ToList()));
+                Assert.Equal("1点 300円", window.Do(f => window.Field<Label>("label_候補").Text));
                 window.Do(f => window.Field<Button>("button_投票").PerformClick());
             }
             var vote = kernel.GetVotingCandidate(race).Values.Single();
@@ -74,6 +77,31 @@ namespace boatrace.Tests
             Assert.Equal(3, vote.tickets.Single(t => t.kumiban == "1-2-3").amount);
             Assert.Equal(Kachishiki.三連単, vote.tickets.First().kachishiki);
             kernel.DeleteVotingCandidate(vote.id);
+        }
+
+        [Fact]
+        public void VoteResultsFollowTheMainWindowsVoteList()
+        {
+            var race = TestRaces.Add(LaterRace());
+            var kernel = レース情報.GetInstance();
+            using (var main = new WindowHost<Form_メイン>(() => new Form_メイン()))
+            {
+                main.Do(f => f.BootForm_レース(race));
+                var window = race.form;
+                main.Do(f => window.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<Button>()).First(b => b.Text == "投票結果").PerformClick());
+                var grid = PageField<DataGridView>(PageField<Page>(window, "page"), "dataGridView");
+                Assert.Contains("適用", main.Do(f => grid.Columns.Cast<DataGridViewColumn>().Select(c => c.HeaderText).ToList()));
+
+                var vote = new 投票(race, new 投票属性(true), new List<舟券> { new 舟券(Kachishiki.三連単, "1-2-3", 1) }, 0, null, 0, 10000);
+                kernel.AddCandidate(new List<投票> { vote });
+                main.Do(f => f.PostMessage((int)Form_メイン.MSG.UPDATE_VOTING_STAND_BY_LIST, 0, 0));
+                main.Settle();
+                Assert.Equal(1, main.Do(f => grid.RowCount));
+                kernel.DeleteVotingCandidate(vote.id);
+                main.Do(f => f.PostMessage((int)Form_メイン.MSG.UPDATE_VOTING_STAND_BY_LIST, 0, 0));
+                main.Settle();
+                Assert.Equal(0, main.Do(f => grid.RowCount));
+            }
         }
 
         [Fact]

@@ -400,7 +400,9 @@ namespace Custom
             foreach (var column in columns)
             {
                 DataGridViewColumn col = (column.Value as string) == "Button" ? new DataGridViewButtonColumn() : (DataGridViewColumn)new DataGridViewTextBoxColumn();
-                col.Name = col.HeaderText = column.Key;
+                col.Name = column.Key;
+                // The keys start with "_"; the header is the key without it.
+                col.HeaderText = column.Key.TrimStart('_');
                 grid.Columns.Add(col);
             }
         }

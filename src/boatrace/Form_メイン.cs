@@ -36,20 +36,20 @@ namespace boatrace
         const int RESCHEDULED = 9003;
         const int LIMIT_AMOUNT = 9004;
 
-        readonly DataGridView raceGrid = new DataGridView();
-        readonly DataGridView voteGrid = new DataGridView();
-        readonly DataGridView licenseGrid = new DataGridView();
-        readonly TextBox voteText = new TextBox();
-        readonly Button voteButton = new Button();
-        readonly Label voteMessage = new Label();
-        readonly Button deleteAllButton = new Button();
-        readonly ComboBox deleteStatus = new ComboBox();
-        readonly Button deleteStatusButton = new Button();
-        readonly ToolStripStatusLabel teleboatLabel = new ToolStripStatusLabel();
-        readonly ToolStripStatusLabel limitLabel = new ToolStripStatusLabel();
-        readonly ToolStripStatusLabel depositLabel = new ToolStripStatusLabel();
-        readonly ToolStripStatusLabel modeLabel = new ToolStripStatusLabel();
-        readonly Label scriptLabel = new Label();
+        readonly DataGridView dataGridView_レース = new DataGridView();
+        readonly DataGridView dataGridView_投票 = new DataGridView();
+        readonly DataGridView dataGridView_ライセンス = new DataGridView();
+        readonly TextBox textBox_投票 = new TextBox();
+        readonly Button button_投票登録 = new Button();
+        readonly Label label_メッセージ = new Label();
+        readonly Button button_全削除 = new Button();
+        readonly ComboBox comboBox_状態 = new ComboBox();
+        readonly Button button_状態で削除 = new Button();
+        readonly ToolStripStatusLabel toolStripStatusLabel_投票サイト = new ToolStripStatusLabel();
+        readonly ToolStripStatusLabel toolStripStatusLabel_限度額 = new ToolStripStatusLabel();
+        readonly ToolStripStatusLabel toolStripStatusLabel_入金 = new ToolStripStatusLabel();
+        readonly ToolStripStatusLabel toolStripStatusLabel_モード = new ToolStripStatusLabel();
+        readonly Label label_スクリプト = new Label();
         bool licenseJudged = false;
 
         public Form_メイン()
@@ -61,53 +61,53 @@ namespace boatrace
             menu.Items.Add(new ToolStripMenuItem("ノーコードスクリプト", null, (s, e) => { Form_NoCodeScript.GetInstance().Show(); Form_NoCodeScript.GetInstance().Activate(); }));
 
             var status = new StatusStrip();
-            status.Items.AddRange(new ToolStripItem[] { modeLabel, teleboatLabel, limitLabel, depositLabel });
+            status.Items.AddRange(new ToolStripItem[] { toolStripStatusLabel_モード, toolStripStatusLabel_投票サイト, toolStripStatusLabel_限度額, toolStripStatusLabel_入金 });
 
-            Grid(raceGrid, "時刻", "場", "R", "1号艇", "2号艇", "3号艇", "4号艇", "5号艇", "6号艇");
-            raceGrid.Columns.Insert(0, new DataGridViewTextBoxColumn { Name = "投票", Width = 20 });
-            raceGrid.Columns.Insert((int)USR_VAR.STATUS, new DataGridViewCheckBoxColumn { Name = "注目", Width = 40 });
-            raceGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = "race", Visible = false });
-            raceGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = "締切", Visible = false });
-            raceGrid.CellDoubleClick += (s, e) =>
+            Grid(dataGridView_レース, "時刻", "場", "R", "1号艇", "2号艇", "3号艇", "4号艇", "5号艇", "6号艇");
+            dataGridView_レース.Columns.Insert(0, new DataGridViewTextBoxColumn { Name = "投票", Width = 20 });
+            dataGridView_レース.Columns.Insert((int)USR_VAR.STATUS, new DataGridViewCheckBoxColumn { Name = "注目", Width = 40 });
+            dataGridView_レース.Columns.Add(new DataGridViewTextBoxColumn { Name = "race", Visible = false });
+            dataGridView_レース.Columns.Add(new DataGridViewTextBoxColumn { Name = "締切", Visible = false });
+            dataGridView_レース.CellDoubleClick += (s, e) =>
             {
-                if (0 <= e.RowIndex) BootForm_レース((レース)raceGrid.Rows[e.RowIndex].Cells[(int)USR_VAR.RACES].Value);
+                if (0 <= e.RowIndex) BootForm_レース((レース)dataGridView_レース.Rows[e.RowIndex].Cells[(int)USR_VAR.RACES].Value);
             };
 
-            Grid(voteGrid, "状態", "レース", "買い目", "金額", "払戻", "コメント");
-            Grid(licenseGrid, "ライセンス", "状態", "期限");
-            licenseGrid.Dock = DockStyle.Fill;
+            Grid(dataGridView_投票, "状態", "レース", "買い目", "金額", "払戻", "コメント");
+            Grid(dataGridView_ライセンス, "ライセンス", "状態", "期限");
+            dataGridView_ライセンス.Dock = DockStyle.Fill;
 
-            voteText.Multiline = true;
-            voteText.ScrollBars = ScrollBars.Vertical;
-            voteText.Dock = DockStyle.Fill;
-            voteButton.Text = "投票登録";
-            voteButton.Click += (s, e) => 文字投票();
-            deleteAllButton.Text = "全削除";
-            deleteAllButton.Click += (s, e) => { レース情報.GetInstance().DeleteVotingCandidate(); 投票一覧(); };
-            deleteStatus.DropDownStyle = ComboBoxStyle.DropDownList;
-            deleteStatus.Items.AddRange(Enum.GetValues(typeof(投票.Status)).Cast<object>().Where(x => (投票.Status)x != 投票.Status.削除).ToArray());
-            deleteStatus.SelectedIndex = 0;
-            deleteStatusButton.Text = "状態で削除";
-            deleteStatusButton.Click += (s, e) => { レース情報.GetInstance().DeleteVotingCandidate((投票.Status)deleteStatus.SelectedItem); 投票一覧(); };
-            voteMessage.AutoSize = true;
-            voteMessage.ForeColor = Color.DarkRed;
-            scriptLabel.AutoSize = true;
+            textBox_投票.Multiline = true;
+            textBox_投票.ScrollBars = ScrollBars.Vertical;
+            textBox_投票.Dock = DockStyle.Fill;
+            button_投票登録.Text = "投票登録";
+            button_投票登録.Click += (s, e) => 文字投票();
+            button_全削除.Text = "全削除";
+            button_全削除.Click += (s, e) => { レース情報.GetInstance().DeleteVotingCandidate(); 投票一覧(); };
+            comboBox_状態.DropDownStyle = ComboBoxStyle.DropDownList;
+            comboBox_状態.Items.AddRange(Enum.GetValues(typeof(投票.Status)).Cast<object>().Where(x => (投票.Status)x != 投票.Status.削除).ToArray());
+            comboBox_状態.SelectedIndex = 0;
+            button_状態で削除.Text = "状態で削除";
+            button_状態で削除.Click += (s, e) => { レース情報.GetInstance().DeleteVotingCandidate((投票.Status)comboBox_状態.SelectedItem); 投票一覧(); };
+            label_メッセージ.AutoSize = true;
+            label_メッセージ.ForeColor = Color.DarkRed;
+            label_スクリプト.AutoSize = true;
 
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
-            buttons.Controls.AddRange(new Control[] { voteButton, deleteAllButton, deleteStatus, deleteStatusButton, voteMessage });
+            buttons.Controls.AddRange(new Control[] { button_投票登録, button_全削除, comboBox_状態, button_状態で削除, label_メッセージ });
             var textPanel = new Panel { Dock = DockStyle.Bottom, Height = 150 };
-            textPanel.Controls.Add(voteText);
+            textPanel.Controls.Add(textBox_投票);
             textPanel.Controls.Add(buttons);
 
             var right = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
-            right.Panel1.Controls.Add(voteGrid);
-            right.Panel2.Controls.Add(licenseGrid);
-            right.Panel2.Controls.Add(new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Controls = { new Label { Text = "スクリプト:", AutoSize = true }, scriptLabel } });
+            right.Panel1.Controls.Add(dataGridView_投票);
+            right.Panel2.Controls.Add(dataGridView_ライセンス);
+            right.Panel2.Controls.Add(new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Controls = { new Label { Text = "スクリプト:", AutoSize = true }, label_スクリプト } });
             right.Panel2.Controls.Add(textPanel);
 
             var split = new SplitContainer { Dock = DockStyle.Fill };
             Load += (s, e) => { split.SplitterDistance = ClientSize.Width * 11 / 20; right.SplitterDistance = right.Height / 2; };
-            split.Panel1.Controls.Add(raceGrid);
+            split.Panel1.Controls.Add(dataGridView_レース);
             split.Panel2.Controls.Add(right);
 
             Controls.Add(split);
@@ -145,13 +145,13 @@ namespace boatrace
             switch (msg)
             {
                 case RESCHEDULED:
-                    kernel.レースリスト(raceGrid.Rows);
-                    raceGrid.Sort(raceGrid.Columns[(int)USR_VAR.抜かれかた], System.ComponentModel.ListSortDirection.Ascending);
+                    kernel.レースリスト(dataGridView_レース.Rows);
+                    dataGridView_レース.Sort(dataGridView_レース.Columns[(int)USR_VAR.抜かれかた], System.ComponentModel.ListSortDirection.Ascending);
                     // Deadlines moved, so do the times of the waiting votes.
                     kernel.RecalcVoteTime();
                     break;
                 case LIMIT_AMOUNT:
-                    limitLabel.Text = $"限度額 {kernel.currentBetLimitAmount} 購入可能 {kernel.purchasableBetCount}";
+                    toolStripStatusLabel_限度額.Text = $"限度額 {kernel.currentBetLimitAmount} 購入可能 {kernel.purchasableBetCount}";
                     break;
                 case (int)MSG.UPDATE_VOTING_STAND_BY_LIST:
                     // Votes read back from the day's file get their vote times here.
@@ -163,20 +163,20 @@ namespace boatrace
                     break;
                 case (int)MSG.TELEBOAT:
                     var teleboat = TELEBOAT.GetInstance();
-                    teleboatLabel.Text = teleboat.manager.Count == 0 ? "投票サイト 未接続" : $"投票サイト 接続 {teleboat.manager.Count}";
+                    toolStripStatusLabel_投票サイト.Text = teleboat.manager.Count == 0 ? "投票サイト 未接続" : $"投票サイト 接続 {teleboat.manager.Count}";
                     break;
                 case (int)MSG.INPUT_DEPOSITING_START:
-                    depositLabel.Text = "入金中";
+                    toolStripStatusLabel_入金.Text = "入金中";
                     break;
                 case (int)MSG.INPUT_DEPOSITING_END:
-                    depositLabel.Text = kernel.入金結果 ?? "入金完了";
+                    toolStripStatusLabel_入金.Text = kernel.入金結果 ?? "入金完了";
                     break;
                 case (int)MSG.MODE_CHANGED:
-                    modeLabel.Text = BrivoNia.isAuthOK ? "実投票モード" : "テスト投票モード";
+                    toolStripStatusLabel_モード.Text = BrivoNia.isAuthOK ? "実投票モード" : "テスト投票モード";
                     break;
                 case (int)MSG.UPDATE_BET_TABBING:
-                    licenseGrid.Rows.Clear();
-                    LicenseJudge.ShowLicense(licenseGrid);
+                    dataGridView_ライセンス.Rows.Clear();
+                    LicenseJudge.ShowLicense(dataGridView_ライセンス);
                     if (!licenseJudged)
                     {
                         licenseJudged = true;
@@ -187,7 +187,7 @@ namespace boatrace
                     Form_NoCodeScript.GetInstance().Prepare();
                     break;
                 case (int)MSG.UPDATE_SCRIPT_DETAIL:
-                    scriptLabel.Text = string.Join(" ", Script.スクリプト一覧());
+                    label_スクリプト.Text = string.Join(" ", Script.スクリプト一覧());
                     break;
             }
         }
@@ -213,16 +213,20 @@ namespace boatrace
             if (toAddonDialogBefore) MessageBox.Show(this, "アドオンのライセンスの期限が近づいています。", Text);
         }
 
+        /// <summary>
+        /// Lists the votes, and has the race windows rebuild theirs (bit 0x10).
+        /// </summary>
         void 投票一覧()
         {
-            voteGrid.Rows.Clear();
+            レース情報.GetInstance().Deploy(Form_レース.UPDATE, 0x10);
+            dataGridView_投票.Rows.Clear();
             foreach (var v in レース情報.GetInstance().GetVotingCandidate(null).Values.OrderBy(v => v.voteTime))
             {
                 string tickets = string.IsNullOrEmpty(v.funcname)
                     ? string.Join(" ", v.tickets.Select(t => $"{t.kachishiki} {t.kumiban}"))
                     : $"スクリプト:{v.funcname}";
-                int row = voteGrid.Rows.Add(v.status, $"{v.race.開催場} {v.race.レース番号}R {v.race.締切予定時刻:HH:mm}", tickets, v.amount * 100, v.refund, v.comment);
-                voteGrid.Rows[row].Cells[5].ToolTipText = v.toolTip;
+                int row = dataGridView_投票.Rows.Add(v.status, $"{v.race.開催場} {v.race.レース番号}R {v.race.締切予定時刻:HH:mm}", tickets, v.amount * 100, v.refund, v.comment);
+                dataGridView_投票.Rows[row].Cells[5].ToolTipText = v.toolTip;
             }
         }
 
@@ -232,21 +236,21 @@ namespace boatrace
         void 文字投票()
         {
             var kernel = レース情報.GetInstance();
-            int length = kernel.ParseVote(true, voteText.Text, out var votes, out int lineNo, out int fieldNo, out int columnNo, out string message);
+            int length = kernel.ParseVote(true, textBox_投票.Text, out var votes, out int lineNo, out int fieldNo, out int columnNo, out string message);
             if (length < 0)
             {
                 kernel.AddCandidate(votes);
-                voteMessage.Text = $"{votes.Count}件登録";
+                label_メッセージ.Text = $"{votes.Count}件登録";
                 投票一覧();
                 return;
             }
-            voteMessage.Text = message;
-            if (lineNo < voteText.Lines.Length)
+            label_メッセージ.Text = message;
+            if (lineNo < textBox_投票.Lines.Length)
             {
-                string line = voteText.Lines[lineNo];
-                voteText.Select(voteText.GetFirstCharIndexFromLine(lineNo) + line.Length - line.TrimStart().Length + columnNo, length);
+                string line = textBox_投票.Lines[lineNo];
+                textBox_投票.Select(textBox_投票.GetFirstCharIndexFromLine(lineNo) + line.Length - line.TrimStart().Length + columnNo, length);
             }
-            voteText.Focus();
+            textBox_投票.Focus();
         }
 
         public bool BootForm_レース(レース race)

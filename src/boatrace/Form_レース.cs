@@ -84,7 +84,7 @@ namespace boatrace
                 if (page is Page_組番投票 voting && !IsPopularity) voting.SetVoteMethod(false);
                 else ShowPage(VotingPage);
             };
-            var selector = new FlowLayoutPanel { Location = new Point(12, 36), AutoSize = true, WrapContents = false };
+            var selector = new FlowLayoutPanel { Location = new Point(12, 36), AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false };
             selector.Controls.Add(comboBox_勝式);
             selector.Controls.Add(comboBox_投票方法);
             foreach (var item in new (string, Func<Page>)[] {
@@ -114,7 +114,6 @@ namespace boatrace
                 candidateGridView.Rows.RemoveAt(e.RowIndex);
                 投票可否();
             };
-            candidateGridView.RowsAdded += (s, e) => 投票可否();
 
             numericUpDown_金額.Location = new Point(790, candidateGridView.Bottom + 8);
             numericUpDown_金額.Size = new Size(70, 20);
@@ -123,7 +122,7 @@ namespace boatrace
             button_候補.Text = "候補へ";
             button_候補.Location = new Point(870, candidateGridView.Bottom + 6);
             button_候補.Enabled = false;
-            button_候補.Click += (s, e) => { page?.Candidate(candidateGridView, (int)numericUpDown_金額.Value); Invalidate(true); };
+            button_候補.Click += (s, e) => { page?.Candidate(candidateGridView, (int)numericUpDown_金額.Value); 投票可否(); Invalidate(true); };
             radioButton_テスト.Text = "テスト投票";
             radioButton_テスト.Checked = true;
             radioButton_テスト.Location = new Point(790, candidateGridView.Bottom + 40);
