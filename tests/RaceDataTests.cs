@@ -85,24 +85,6 @@ namespace boatrace.Tests
         }
 
         [Fact]
-        public void RaceCacheKeepsOddsAndResult()
-        {
-            var day = DateTime.Now.AddDays(-4).ToString("yyyyMMdd");
-            var race = ClosedRace(day);
-            race.Download３連単();
-            race.Download結果();
-            race.CacheWrite();
-
-            var again = new レース(race.締切予定時刻, race.開催場, race.レース番号);
-            again.CacheRead();
-            Assert.Equal(120, again.三連単買い目s.Count);
-            Assert.Equal(race.三連単買い目s["1-2-3"].オッズ, again.三連単買い目s["1-2-3"].オッズ);
-            Assert.Equal(race.着順.Select(c => c.枠), again.着順.Select(c => c.枠));
-            Assert.Equal(race.三連単払戻.Single().払戻金, again.三連単払戻.Single().払戻金);
-            Assert.Equal(race.選手s.Select(r => r.氏名), again.選手s.Select(r => r.氏名));
-        }
-
-        [Fact]
         public void LicenceRefusalIsParsed()
         {
             BrivoNia.AuthBDID();

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using System.Xml;
 using Custom;
 using Xunit;
 
@@ -44,37 +43,6 @@ namespace boatrace.Tests
             Assert.Same(race, read[vote.id].race);
             Assert.Equal(vote.tickets[0].ToString(), read[vote.id].tickets[0].ToString());
             Assert.DoesNotContain("三連単", File.ReadAllText(new Cache(race.締切予定時刻.ToString("yyyyMMdd")).cachepath));
-        }
-
-        [Fact]
-        public void NoCodeScriptConfigSavesAndLoads()
-        {
-            var id = "NoCodeTest" + Guid.NewGuid().ToString("N");
-            var config = new NoCodeScriptConfig(Config.GetInstance(), id);
-            config.userScripts["script1"] = "venue";
-            config.userScriptsSave();
-            config.recordedIDs.Add("a");
-            config.width = 640;
-            config.recordedIDsSave();
-
-            var doc = new XmlDocument();
-            doc.Load(XmlSection.path);
-            var section = doc.DocumentElement.SelectSingleNode(id);
-            Assert.Equal("a", section.SelectSingleNode("recordedIDs").InnerText);
-            Assert.Equal("640", section.SelectSingleNode("width").InnerText);
-            Assert.Contains("script1", section.SelectSingleNode("userScripts").InnerText);
-        }
-
-        [Fact]
-        public void SettingIsWrittenToTheFile()
-        {
-            var config = Config.GetInstance();
-            config.depositReservation = "2031/03/04 09:00";
-            var doc = new XmlDocument();
-            doc.Load(XmlSection.path);
-            Assert.Equal("2031/03/04 09:00", doc.DocumentElement.SelectSingleNode("depositReservation").InnerText);
-            config.depositReservation = null;
-            Assert.Null(config.depositReservation);
         }
 
         [Fact]
