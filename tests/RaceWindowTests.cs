@@ -14,7 +14,7 @@ namespace boatrace.Tests
         public RaceWindowTests(StandInFixture standIns) { this.standIns = standIns; }
 
         /// <summary>A race two days ahead, too far for the window's own downloads of odds.</summary>
-        static レース LaterRace()
+        internal static レース LaterRace()
         {
             var day = DateTime.Now.AddDays(2).ToString("yyyyMMdd");
             var meeting = 本日のレース.Download本日のレース(true, day).Values.First();

@@ -55,7 +55,7 @@ namespace boatrace.Tests
             // A kernel of its own, so that the day's races it downloads leave the other tests' alone.
             var kernel = new レース情報();
             // Two days ahead: a day whose votes the kernel does not read back at its start.
-            var vote = Vote(new レース(DateTime.Now.AddDays(2), JyoCode.住之江, 4), false, "1-2-3");
+            var vote = Vote(RaceWindowTests.LaterRace(), false, "1-2-3");
             kernel.AddCandidate(new List<投票> { vote });
             vote.voteTime = DateTime.Now;
             try
