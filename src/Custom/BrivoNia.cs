@@ -522,7 +522,7 @@ namespace Custom
           domain,
           isRelease ? release_site : debug_site,
          }), string.Format("source={0}",
-            source
+            Uri.EscapeDataString(source)
           ))=="OK");
       }
     }
@@ -547,7 +547,7 @@ namespace Custom
           8993236896151,
           domain,
           isRelease ? release_site : debug_site,
-        }), string.Format("source={0}&destination={1}&overwrite={2}", source, destination, (overwrite ? "true" : "false")));
+        }), string.Format("source={0}&destination={1}&overwrite={2}", Uri.EscapeDataString(source), Uri.EscapeDataString(destination), (overwrite ? "true" : "false")));
       }
     }
 
@@ -940,14 +940,19 @@ namespace Custom
         }
         using (NamedPipeServerStream server = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1))
         {
-          Process.Start(new ProcessStartInfo
+          using (var process = Process.Start(new ProcessStartInfo
             {
               FileName = "PowerShell.exe",
               Arguments = "-NoLogo -WindowStyle Hidden -ExecutionPolicy Unrestricted \"" + logfile + "\"",
               WorkingDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
               CreateNoWindow = true,
-            });
-          server.WaitForConnection();
+            }))
+          {
+            // An update script that ends without connecting gives up the update.
+            var connection = server.WaitForConnectionAsync();
+            while (!connection.Wait(1000))
+              if (process.HasExited) return false;
+          }
           try
           {
             int ln = bary.Length;

@@ -151,9 +151,9 @@ namespace Custom
 					continue;
 				}
 				string temp = "";
-				// Doubled quotes become LF for the scan, so a single quote marks the closing
-				// quote; LF turns back into a quote afterwards.
-				var s = parts[i].Substring(1).Replace("\"\"", "\n");
+				// Doubled quotes become U+FFFF for the scan, so a single quote marks the closing
+				// quote; U+FFFF turns back into a quote afterwards, and a real line feed stays.
+				var s = parts[i].Substring(1).Replace("\"\"", "\uFFFF");
 				while (true)
 				{
 					int n;
@@ -161,11 +161,11 @@ namespace Custom
 					{
 						if (n != s.Length)
 						{
-							temp += s.Substring(0, n).Replace('\n', '"') + s.Substring(n + 1).Replace("\n", "\"\"");
+							temp += s.Substring(0, n).Replace('\uFFFF', '"') + s.Substring(n + 1).Replace("\uFFFF", "\"\"");
 						}
 						else
 						{
-							temp += s.Substring(0, n).Replace('\n', '"');
+							temp += s.Substring(0, n).Replace('\uFFFF', '"');
 						}
 						break;
 					}
@@ -173,12 +173,12 @@ namespace Custom
 					{
 						// A quote left open at the end of the line keeps the rest of the line and
 						// appends a line break.
-						temp += s.Replace('\n', '"') + "\n";
+						temp += s.Replace('\uFFFF', '"') + "\n";
 						break;
 					}
 					// Split removed the delimiter inside the quoted field, so it is put back.
-					temp += s.Replace('\n', '"') + delim;
-					s = parts[++i].Replace("\"\"", "\n");
+					temp += s.Replace('\uFFFF', '"') + delim;
+					s = parts[++i].Replace("\"\"", "\uFFFF");
 				}
 				words.Add(temp);
 			}
@@ -327,8 +327,9 @@ namespace Custom
 				ch = destination[offset++];
 				// Each code holds a tag in the top bits. 0x0000 closes a field after its text,
 				// 0x8000 and 0xC000 only append text, 0x4000 closes the pending field and the
-				// record, and 0x5000 closes the record without adding a field.
-				switch (ch & 0xf000)
+				// record, and 0x5000 closes the record without adding a field. A text code's
+				// tag is its top two bits, as its length takes the low 14.
+				switch ((ch & 0x8000) != 0 ? ch & 0xc000 : ch < 0x4000 ? 0 : ch & 0xf000)
 				{
 					case 0x0000: // ここで区切って temp に保存
 					{
@@ -414,6 +415,7 @@ namespace Custom
 			}
 			source = buffer;
 			this.isUtf8 = isUtf8;
+			Close(this.needclose);
 			this.stream = stream;
 			this.needclose = needclose;
 			bytesread = 0;

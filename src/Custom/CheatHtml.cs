@@ -163,7 +163,7 @@ namespace Custom
             if (startIndex < 0 || Length <= startIndex) return -1;
             int i = startIndex;
             foreach (var tag in tags)
-                while (Elements[i++, 0] != tag)
+                while (Length <= i || Elements[i++, 0] != tag)
                     if (Length <= i) return -1;
             return i - 1;
         }
@@ -172,7 +172,7 @@ namespace Custom
             if (startIndex < 0 || Length <= startIndex) return -1;
             int i = startIndex;
             foreach (var tag in tags)
-                while (Elements[i--, 0] != tag)
+                while (i < 0 || Elements[i--, 0] != tag)
                     if (i < 0) return -1;
             return i + 1;
         }

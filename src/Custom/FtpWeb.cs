@@ -38,12 +38,14 @@ namespace Custom
             string result = null;
             try
             {
-                var response = (FtpWebResponse)ftpReq.GetResponse();
-                using (var reader = new StreamReader(response.GetResponseStream()))
+                using (var response = (FtpWebResponse)ftpReq.GetResponse())
                 {
-                    result = reader.ReadToEnd();
+                    using (var reader = new StreamReader(response.GetResponseStream()))
+                    {
+                        result = reader.ReadToEnd();
+                    }
+                    response.Close();
                 }
-                response.Close();
             }
             catch { }
             return result;
@@ -91,7 +93,7 @@ namespace Custom
             if(source[7].Contains(":"))
             {
                 dt = DateTime.Parse(DateTime.Today.Year.ToString() + string.Format("/{0}/{1} {2}", months[source[5]], source[6], source[7]));
-                if (DateTime.Today < dt)
+                if (DateTime.Today < dt.Date)
                     dt = dt.AddYears(-1);
             }
             else
@@ -150,18 +152,20 @@ namespace Custom
         {
             var ftpReq = GetRequest(path);
             ftpReq.Method = WebRequestMethods.Ftp.DownloadFile;
-            var ftpRes = (FtpWebResponse)ftpReq.GetResponse();
-            var buffer = new byte[1024];
-            using (var baseStream = ftpRes.GetResponseStream())
+            using (var ftpRes = (FtpWebResponse)ftpReq.GetResponse())
             {
-                while (true)
+                var buffer = new byte[1024];
+                using (var baseStream = ftpRes.GetResponseStream())
                 {
-                    int readlen = baseStream.Read(buffer, 0, buffer.Length);
-                    if (readlen == 0) break;
-                    stream.Write(buffer, 0, readlen);
+                    while (true)
+                    {
+                        int readlen = baseStream.Read(buffer, 0, buffer.Length);
+                        if (readlen == 0) break;
+                        stream.Write(buffer, 0, readlen);
+                    }
                 }
+                ftpRes.Close();
             }
-            ftpRes.Close();
         }
         public void Download(string path, string filepath, bool append = true)
         {

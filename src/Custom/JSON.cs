@@ -644,22 +644,22 @@ namespace Custom
             temp = "";
             offset = 0;
             if (isUtf8) {
-                pos += unit < bytesread ?
+                pos += unit < bytesread - pos ?
                     Environment.Is64BitProcess ?
                         utf8_to_json_chunk64( u8, pos, unit, destination ) :
                         utf8_to_json_chunk( u8, pos, unit, destination ) :
                     Environment.Is64BitProcess ?
-                        utf8_to_json_final64( u8, pos, bytesread, destination ) :
-                        utf8_to_json_final( u8, pos, bytesread, destination );
+                        utf8_to_json_final64( u8, pos, bytesread - pos, destination ) :
+                        utf8_to_json_final( u8, pos, bytesread - pos, destination );
             } else {
                 length = bytesread >> 1;
-                pos += unit < length ?
+                pos += unit < length - pos ?
                     Environment.Is64BitProcess ?
                         utf16_to_json_chunk64( u8, pos, unit, destination ) :
                         utf16_to_json_chunk( u8, pos, unit, destination ) :
                     Environment.Is64BitProcess ?
-                        utf16_to_json_final64( u8, pos, length, destination ) :
-                        utf16_to_json_final( u8, pos, length, destination );
+                        utf16_to_json_final64( u8, pos, length - pos, destination ) :
+                        utf16_to_json_final( u8, pos, length - pos, destination );
             }
 
             object o = Parse();

@@ -176,7 +176,7 @@ namespace Custom
                     if ((idx = text.IndexOf("Date:")) >= 0)
                     {
                         string s = Regex.Replace(text, @"^.*\s?Date:(\S+ \S*)\s?.*$", "$1");
-                        if (DateTime.TryParseExact(s, "yyyy/MM/dd HH:mm:ss", CultureInfo.CurrentCulture, DateTimeStyles.None, out dt))
+                        if (DateTime.TryParseExact(s, "yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
                         {
                             break;
                         }

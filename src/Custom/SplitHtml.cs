@@ -28,7 +28,7 @@ namespace Custom
                 // until "/script", so the whole body arrives as one text.
                 if (script)
                 {
-                    if(!s.StartsWith("/script"))
+                    if(!s.StartsWith("/script", StringComparison.OrdinalIgnoreCase))
                     {
                         scriptText += "<" + s;
                     }
@@ -38,8 +38,8 @@ namespace Custom
                         text(scriptText);
 
                         i = s.IndexOf('>');
-                        tag(s.Substring(0, i));
-                        text(i < s.Length - 1 ? s.Substring(i + 1) : null);
+                        tag(i < 0 ? s : s.Substring(0, i));
+                        text(0 <= i && i < s.Length - 1 ? s.Substring(i + 1) : null);
                     }
                 }
                 else
@@ -61,6 +61,8 @@ namespace Custom
                     }
                 }
             }
+            // Markup that ends inside a script still hands the script text on.
+            if (script) text(scriptText);
         }
     }
 }

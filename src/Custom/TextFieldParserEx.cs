@@ -31,7 +31,7 @@ namespace Custom
             DefaultSetting();
         }
         public TextFieldParserEx(Stream stream, Encoding defaultEncoding = null, bool detectEncoding = true, bool leaveOpen = false)
-            : base(stream, defaultEncoding == null ? Encoding.GetEncoding("shift_jis") : defaultEncoding, leaveOpen)
+            : base(stream, defaultEncoding == null ? Encoding.GetEncoding("shift_jis") : defaultEncoding, detectEncoding, leaveOpen)
         {
             DefaultSetting();
         }

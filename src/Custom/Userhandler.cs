@@ -72,8 +72,8 @@ namespace Custom
             watcher = null;
             if (roslyn != null)
             {
-                // If quit was never set through Do(null), roslyn.Do() runs once more before roslyn
-                // is disposed.
+                // If Listen has not reached a Do(null) request, roslyn.Do() runs once more before
+                // roslyn is disposed.
                 if (quit == false)
                     roslyn.Do();
                 roslyn.Dispose();
@@ -87,9 +87,7 @@ namespace Custom
             object[] argsobj = (args != null) ? new object[] {args} : (object[])null;
             lock (sync)
             {
-                // A null request sets quit, which ends Listen. The null item is still queued.
-                if (request == null)
-                    quit = true;
+                // A null request is queued like any other; Listen ends once it has run it.
                 try
                 {
                     requests.Enqueue(new KeyValuePair<string, object[]>(request, argsobj));  
@@ -130,6 +128,8 @@ namespace Custom
                         // re-checks quit.
                         if (requests.Count == 0) continue;
                         item = requests.Dequeue();
+                        // The requests queued before a null one have run, so Listen ends after it.
+                        if (item.Key == null) quit = true;
                     }
                     roslyn.Do(item.Key, item.Value);
                 }

@@ -114,6 +114,11 @@ namespace boatrace {
 					px.DisposeLocalCopyOfClientHandle();
 					pi.DisposeLocalCopyOfClientHandle();
 				} catch {
+					// A worker that did not start ends this attempt with its pipes released.
+					pipeClient.Dispose();
+					pipeClient = null;
+					Terminate();
+					throw;
 				}
 			} else {
 				server = new Server();
@@ -404,11 +409,12 @@ namespace boatrace {
 							break;
 					}
 
-					// Waiters are woken only after login completes. During login a reply just
-					// updates response, and the login waits end by timeout or by Receiver exiting.
+					// Waiters are woken only after login completes, and by the logout reply. During
+					// login a reply just updates response, and the login waits end by timeout or by
+					// Receiver exiting.
 					if( notify ) {
 						lock( slim ) {
-							if( isLoginComplete ) {
+							if( isLoginComplete || tag == "/LOGOUT" ) {
 								slim.Set();
 							}
 						}
@@ -464,12 +470,10 @@ namespace boatrace {
 		}
 		public void SendFinalPush() {
 			AppUtil.Put( AppUtil.information , string.Format( "SendFinalPush : [{0}]" , ID ) );
-			lock( sync ) {
-				if( sx != null ) {
-					try {
-						sx.WriteLine( "TERMINATE" );
-					} catch {
-					}
+			if( sx != null ) {
+				try {
+					sx.WriteLine( "TERMINATE" );
+				} catch {
 				}
 			}
 		}
@@ -477,8 +481,9 @@ namespace boatrace {
 		public delegate void CallBack( string response );
 
 		public string SendEcho( string s ) {
-			response = null;
 			lock( sync ) {
+				response = null;
+				slim.Reset();
 				sw.WriteLine( "ECHO" + Environment.NewLine + s );
 				if( slim.Wait( 500 ) ) {
 					slim.Reset();
@@ -495,8 +500,9 @@ namespace boatrace {
 		public string SendLogout( string kanyusyaNo = null ) {
 			if( !isLoginComplete ) return null;
 
-			response = null;
 			lock( sync ) {
+				response = null;
+				slim.Reset();
 				sw.WriteLine( "LOGOUT" + Environment.NewLine + kanyusyaNo );
 				if( slim.Wait( 500 ) ) {
 					slim.Reset();
@@ -511,8 +517,9 @@ namespace boatrace {
 			return null;
 		}
 		public string SendUpdated() {
-			response = null;
 			lock( sync ) {
+				response = null;
+				slim.Reset();
 				if( !isLoginComplete ) return null;
 				sw.WriteLine( "UPDATED" );
 				if( slim.Wait( 25000 ) ) {
@@ -524,8 +531,9 @@ namespace boatrace {
 		}
 
 		public string SendJyoInfo() {
-			response = null;
 			lock( sync ) {
+				response = null;
+				slim.Reset();
 				if( !isLoginComplete ) return null;
 				sw.WriteLine( "JYOINFO" );
 				if( slim.Wait( 3000 ) ) {
@@ -537,9 +545,10 @@ namespace boatrace {
 		}
 
 		public string SendRaceInfos( Dictionary<JyoCode , レース> dicRaces , レース[] races , CallBack callBack ) {
-			response = null;
 			this.callBack = callBack;
 			lock( sync ) {
+				response = null;
+				slim.Reset();
 				if( !isLoginComplete ) {
 					return null;
 				}
@@ -565,8 +574,9 @@ namespace boatrace {
 			return null;
 		}
 		public string SendGetReadyToVote( string candidate ) {
-			response = null;
 			lock( sync ) {
+				response = null;
+				slim.Reset();
 				if( !isLoginComplete ) return null;
 				sw.WriteLine( "GETREADYTOVOTE" + Environment.NewLine + candidate );
 				if( slim.Wait( 5000 ) ) {
@@ -577,8 +587,9 @@ namespace boatrace {
 			return null;
 		}
 		public string SendBalanceReload() {
-			response = null;
 			lock( sync ) {
+				response = null;
+				slim.Reset();
 				if( !isLoginComplete ) return null;
 				sw.WriteLine( "BALANCERELOAD" );
 				if( slim.Wait( 2000 ) ) {
@@ -589,8 +600,9 @@ namespace boatrace {
 			return null;
 		}
 		public string SendBalanceDisplay() {
-			response = null;
 			lock( sync ) {
+				response = null;
+				slim.Reset();
 				if( !isLoginComplete ) return null;
 				sw.WriteLine( "BALANCEDISPLAY" );
 				if( slim.Wait( 500 ) ) {
@@ -601,8 +613,9 @@ namespace boatrace {
 			return null;
 		}
 		public string SendCarryOutToVote() {
-			response = null;
 			lock( sync ) {
+				response = null;
+				slim.Reset();
 				if( !isLoginComplete ) return null;
 				sw.WriteLine( "CARRYOUTTOVOTE" );
 				if( slim.Wait( 20000 + 10000 ) ) {
@@ -613,8 +626,9 @@ namespace boatrace {
 			return null;
 		}
 		public string SendDiscardVoting() {
-			response = null;
 			lock( sync ) {
+				response = null;
+				slim.Reset();
 				if( !isLoginComplete ) return null;
 				sw.WriteLine( "DISCARDVOTING" );
 				if( slim.Wait( 5000 ) ) {
@@ -626,8 +640,9 @@ namespace boatrace {
 		}
 
 		public string SendGotoHome( string home ) {
-			response = null;
 			lock( sync ) {
+				response = null;
+				slim.Reset();
 				if( !isLoginComplete ) return null;
 				sw.WriteLine( "GOTOHOME" + Environment.NewLine + home );
 				if( slim.Wait( 20000 + 10000 ) ) {
@@ -638,8 +653,9 @@ namespace boatrace {
 			return null;
 		}
 		public string SendDeposit( int amount ) {
-			response = null;
 			lock( sync ) {
+				response = null;
+				slim.Reset();
 				if( !isLoginComplete ) return null;
 				sw.WriteLine( "DEPOSIT" + Environment.NewLine + amount );
 				if( slim.Wait( 5000 ) ) {

@@ -84,6 +84,8 @@ namespace boatrace
             int width = 3;
             Font font = dataGridView.Font;
             font = new Font(font.FontFamily, Config.GetInstance().emSize, font.Style, font.Unit, font.GdiCharSet);
+            // The grid's styles use the font until the grid goes.
+            dataGridView.Disposed += (sender, e) => font.Dispose();
             for (int i = 0; i < dataGridView.ColumnCount; ++i)
             {
 				if (dataGridView.Columns[i].Visible)
@@ -486,7 +488,7 @@ namespace boatrace
 							{
 								continue;
 							}
-							if (rowIndex < 10)
+							if (rowIndex < 20)
 							{
 								oddsDataGrid_3[3 * i, rowIndex].Style.ForeColor = BoatDef.ColorSets[j, 0];
 								oddsDataGrid_3[3 * i, rowIndex].Style.BackColor = BoatDef.ColorSets[j, 1];

@@ -734,10 +734,11 @@ namespace boatrace
                         var lpos = Array.IndexOf(BrivoNia.options, "LTRY");
                         if (limitOdds != null && 0 <= lpos)
                         {
-                            if (lpos < BrivoNia.options.Length - 1 && !Int32.TryParse(BrivoNia.options[lpos + 1], out lpos)) lpos = 100;
+                            int lcount = 100;
+                            if (lpos < BrivoNia.options.Length - 1 && !Int32.TryParse(BrivoNia.options[lpos + 1], out lcount)) lcount = 100;
                             int lsleep = 0;
                             if (lpos < BrivoNia.options.Length - 2 && !Int32.TryParse(BrivoNia.options[lpos + 2], out lsleep)) lsleep = 7000;
-                            if (random.Next(1, lpos) == 0)
+                            if (random.Next(0, lcount) == 0)
                             {
                                 AppUtil.Put(AppUtil.information, "Lottery");
                                 Thread.Sleep(lsleep);
@@ -1550,9 +1551,13 @@ namespace boatrace
                                     }
                                 }
                             }
-                            AppUtil.Put(AppUtil.information, "BU " + preClockUpdate.ToString("yyyy/MM/dd HH:mm:ss"));
-                            BackupAndUploadLog();
+                        }
+                        // The backup and its uploads run outside the lock.
+                        AppUtil.Put(AppUtil.information, "BU " + preClockUpdate.ToString("yyyy/MM/dd HH:mm:ss"));
+                        BackupAndUploadLog();
 
+                        lock (sync)
+                        {
                             // 認証状態を再評価
                             dt = DateTime.Now.AddMilliseconds(clockDelay);
                             if (5 < (dt - BrivoNia.confirmedTime).TotalHours && dt.Hour < 8)
@@ -2099,7 +2104,10 @@ namespace boatrace
             dt = dt.Date;
             lock (sync)
             {
-                if (今日明日のレース.ContainsKey(dt))
+                // Today's race goes first while it is still open.
+                bool todayOpen = 今日明日のレース.TryGetValue(dt.AddDays(-1), out var 今日) && 今日.TryGetValue(jyoCode, out var 今日table)
+                    && 今日table.TryGetValue(raceNo, out var 今日race) && DateTime.Now <= 今日race.締切予定時刻;
+                if (!todayOpen && 今日明日のレース.ContainsKey(dt))
                 {
                     var レース一覧 = 今日明日のレース[dt];
                     if (レース一覧.ContainsKey(jyoCode))
@@ -2306,7 +2314,11 @@ namespace boatrace
                     kachishiki = BoatDef.ToKachishiki(token);
                     if (kachishiki != Kachishiki.不明)
                     {
-                        if ((token = lexer.NextToken()) == null) return -1;
+                        if ((token = lexer.NextToken()) == null)
+                        {
+                            message = "買い目が指定されていません";
+                            return lexer.LastField(out lineNo, out fieldNo, out columnNo);
+                        }
                     }
 
                     if (_race == null && raceAll == null)

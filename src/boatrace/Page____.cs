@@ -115,15 +115,22 @@ namespace boatrace
                 this.popularityGridView.Size = new Size( width, 2 + this.popularityGridView.ColumnHeadersHeight + this.popularityGridView.RowTemplate.Height * rows );
             }
 
-            // Columns come in groups of three: rank, combination, odds. Selections on combination
-            // cells are dropped when the bet type changes, so Update cannot carry them over.
+            // Columns come in groups of three: rank, combination, odds. Selections are dropped in
+            // every row, hidden ones too, when the bet type changes, so Update cannot carry them
+            // over.
             for( int column = 0 ; column < this.popularityGridView.ColumnCount ; column += 3 )
             {
-                for( int i = 0 ; i < rows ; i++ )
+                for( int i = 0 ; i < this.popularityGridView.RowCount ; i++ )
                 {
                     var s = this.popularityGridView[column + 1, i].Style;
 
-                    if( s == this.selectCellStyle || s == this.redSelectCellStyle ) this.popularityGridView[column + 1, i].Style = this.enableCellStyle;
+                    if( s == this.selectCellStyle || s == this.redSelectCellStyle )
+                    {
+                        this.popularityGridView[column + 1, i].Style = this.enableCellStyle;
+                        // Update rewrites the odds cells of the shown rows only, and Candidate reads
+                        // every row.
+                        this.popularityGridView[column + 2, i].Style = this.oddsCellStyle;
+                    }
                 }
             }
 

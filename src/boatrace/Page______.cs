@@ -386,6 +386,8 @@ namespace boatrace
         private void Button_スクリプト実行_Click( object sender, EventArgs e )
         {
             this.dataGridView.Rows.Clear();
+            // The cleared bets can no longer be voted; a run that returns bets allows it again.
+            parent.投票許可( false, 0 );
 
             // Times the script run. The elapsed milliseconds are logged and added as the last line
             // of the message box.

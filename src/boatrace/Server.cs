@@ -31,7 +31,8 @@ namespace boatrace
         StreamReader sx;
         StreamWriter sw;
         /// <summary>
-        /// Taken while the browser session is disposed and cleared in WaitForExit.
+        /// Taken while a command runs in Receiver and while the browser session is disposed and
+        /// cleared in WaitForExit.
         /// </summary>
         object sync;
         AuthInfo authinfo = null;
@@ -66,9 +67,12 @@ namespace boatrace
             // sw is null before Initialize and after WaitForExit, so logs then go to AppUtil.Put.
             if (Server._server.sw != null)
             {
-                Server._server.sw.WriteLine("LOG");
-                Server._server.sw.WriteLine(log);
-                Server._server.sw.WriteLine("/LOG");
+                lock (Server._server.sw)
+                {
+                    Server._server.sw.WriteLine("LOG");
+                    Server._server.sw.WriteLine(log);
+                    Server._server.sw.WriteLine("/LOG");
+                }
             }
             else
             {
@@ -244,6 +248,7 @@ namespace boatrace
                 // 標準入力
                 for (string data, temp; (data = this.sr.ReadLine()) != null;)
                 {
+                    lock (this.sync)
                     switch (data)
                     {
                         case "TERMINATE":
@@ -274,6 +279,7 @@ namespace boatrace
                                     this.authinfo = (4 < lemp.Length) ? new AuthInfo(lemp[0], lemp[1], lemp[2], lemp[3]) : new AuthInfo(lemp[0], lemp[1], lemp[2], null);
                                     // The flag is true only for the exact text "true". Anything
                                     // else, including "True", counts as false.
+                                    if (this.selenium != null) this.selenium.Dispose();
                                     this.selenium = new Selenium(ID, this.authinfo, lemp[lemp.Length - 1] == "true");
 
                                     try
@@ -289,7 +295,7 @@ namespace boatrace
                                         else
                                         {
                                             Put(AppUtil.caution, string.Format("アカウントが無効でした [{0}]", this.ID));
-                                            this.sw.WriteLine("ACCOUNT_DISABLED");
+                                            lock (this.sw) this.sw.WriteLine("ACCOUNT_DISABLED");
                                         }
 
                                         // Skips the FAILED reply below after either outcome. Too
@@ -419,7 +425,7 @@ namespace boatrace
                                     // not touched.
                                     voteAmount = voteCount = 0;
 
-                                    Put(AppUtil.caution, string.Format("can't solve JSON string", temp));
+                                    Put(AppUtil.caution, string.Format("can't solve JSON string {0}", temp));
 
                                     // エラー
                                     this.SendInvalidArgument();
@@ -575,7 +581,7 @@ namespace boatrace
                                             {
                                                 temp = this.selenium.driver.FindElement(By.ClassName("errorTxt")).Text;
 
-                                                IWebElement element = this.selenium.driver.FindElement(By.PartialLinkText("投票確認へ"));
+                                                IWebElement element = this.FindElementNoEx(this.selenium.driver, By.PartialLinkText("投票確認へ"));
 
                                                 if (element != null)
                                                 {
@@ -944,9 +950,9 @@ namespace boatrace
                                         else
                                         {
                                             // With no bet password, the dialog is closed instead
-                                            // of executed. success is set, and count2/count3 = -1
-                                            // skip both later stages.
-                                            success = true;
+                                            // of executed. Nothing is deposited, so the reply says
+                                            // why, and count2/count3 = -1 skip both later stages.
+                                            errMessage = "投票パスワード未設定";
                                             count2 = count3 = -1;
                                             element = payment.FindElement(By.Id("closeCharge"));
                                         }
@@ -1054,20 +1060,20 @@ namespace boatrace
         {
             if (this.sw != null)
             {
-                this.sw.WriteLine("PROCTREE");
+                lock (this.sw) this.sw.WriteLine("PROCTREE");
             }
         }
 
         public void SendTerminate()
         {
-            if (this.sw != null) { this.sw.WriteLine("TERMINATE"); }
+            if (this.sw != null) { lock (this.sw) this.sw.WriteLine("TERMINATE"); }
         }
 
         public void SendFailed()
         {
             if (this.sw != null)
             {
-                this.sw.WriteLine("FAILED");
+                lock (this.sw) this.sw.WriteLine("FAILED");
             }
         }
 
@@ -1075,7 +1081,7 @@ namespace boatrace
         {
             if (this.sw != null)
             {
-                this.sw.WriteLine("INVALIDARGUMENT");
+                lock (this.sw) this.sw.WriteLine("INVALIDARGUMENT");
             }
         }
 
@@ -1084,14 +1090,17 @@ namespace boatrace
         {
             if (this.sw != null)
             {
-                this.sw.WriteLine(command);
-
-                if (text != null)
+                lock (this.sw)
                 {
-                    this.sw.WriteLine(text.Replace("\r\n", "\t").Replace('\r', '\t').Replace('\n', '\t'));
-                }
+                    this.sw.WriteLine(command);
 
-                this.sw.WriteLine("/" + command);
+                    if (text != null)
+                    {
+                        this.sw.WriteLine(text.Replace("\r\n", "\t").Replace('\r', '\t').Replace('\n', '\t'));
+                    }
+
+                    this.sw.WriteLine("/" + command);
+                }
             }
         }
     }

@@ -82,6 +82,10 @@ namespace boatrace
 						{
 							vote.status = Status.削除;
 						}
+						else if (fields[1] == Status.投票エラー.ToString())
+						{
+							vote.status = Status.投票エラー;
+						}
 					}
 					else if (fields[1] == Status.処理待ち.ToString())
 					{
@@ -733,14 +737,14 @@ namespace boatrace
 				{
 					this.comment = "合成オッズ下限";
 					// One decimal place from 1000 upward, two below.
-					synthetic = $"{dtotal.ToString(1000.0 <= upperLimit ? "F1" : "F2")} < 下限値:{lowerLimit.ToString(1000.0 <= lowerLimit ? "F1" : "F2")}";
+					synthetic = $"{dtotal.ToString(1000.0 <= dtotal ? "F1" : "F2")} < 下限値:{lowerLimit.ToString(1000.0 <= lowerLimit ? "F1" : "F2")}";
 					return false;
 				}
 
 				if (this.upperLimit < dtotal)
 				{
 					this.comment = "合成オッズ上限";
-					synthetic = $"上限値:{upperLimit.ToString(1000.0 <= upperLimit ? "F1" : "F2")} < {dtotal.ToString(1000.0 <= upperLimit ? "F1" : "F2")}";
+					synthetic = $"上限値:{upperLimit.ToString(1000.0 <= upperLimit ? "F1" : "F2")} < {dtotal.ToString(1000.0 <= dtotal ? "F1" : "F2")}";
 					return false;
 				}
 

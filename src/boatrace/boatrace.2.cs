@@ -370,9 +370,9 @@ namespace boatrace
 					if(data[1] != null)
 					{
 						var l1 = new List<double>();
-						foreach(double d in (List<Object>)data[1])
+						foreach(var d in (List<Object>)data[1])
 						{
-							l1.Add(d);
+							l1.Add(Convert.ToDouble(d));
 						}
 						コース別進入率 = l1.AsReadOnly();
 					}
@@ -393,7 +393,7 @@ namespace boatrace
 
 								foreach(var d in (List<object>)l2)
 								{
-									l3.Add((double)d);
+									l3.Add(Convert.ToDouble(d));
 								}
 							}
 						}
@@ -403,9 +403,9 @@ namespace boatrace
 					if(data[3] != null)
 					{
 						var l1 = new List<double>();
-						foreach(double d in (List<Object>)data[3])
+						foreach(var d in (List<Object>)data[3])
 						{
-							l1.Add(d);
+							l1.Add(Convert.ToDouble(d));
 						}
 						コース別平均スタートタイミング = l1.AsReadOnly();
 					}
@@ -413,9 +413,9 @@ namespace boatrace
 					if(data[4] != null)
 					{
 						var l1 = new List<double>();
-						foreach(double d in (List<Object>)data[4])
+						foreach(var d in (List<Object>)data[4])
 						{
-							l1.Add(d);
+							l1.Add(Convert.ToDouble(d));
 						}
 						コース別スタート順 = l1.AsReadOnly();
 					}
@@ -1187,7 +1187,7 @@ namespace boatrace
 					期別成績 = new ReadOnlyDictionary<string, string>(dic);
 				}
 
-				AppUtil.Put(AppUtil.information, $"SG {race.レースコード} {登録番号}");
+				AppUtil.Put(AppUtil.information, $"SG {race?.レースコード} {登録番号}");
 
 				return html;
 			}

@@ -1088,7 +1088,7 @@ namespace boatrace
             {
                 if ((goalコース別成績 & (1 << i)) == 0) continue;
                 var racer = 選手s[i];
-                if (!racer.RefrectTheOtherNo(レース一覧)) { lock (選手s) goalコース別成績 &= ~(1 << i); continue; }
+                if (racer == null || !racer.RefrectTheOtherNo(レース一覧)) { lock (選手s) goalコース別成績 &= ~(1 << i); continue; }
                 lock (racer)
                 {
                     if (racer.threadコース別成績 == null)
@@ -2039,8 +2039,8 @@ namespace boatrace
                             if (DateTime.TryParse(date + cheat.getContent(opentime), out var time)) list.Add(time);
                             opentime++;
                         }
-                        締切予定時刻テーブル = 0 < list.Count ? list.ToArray() : null;
-                        if (レース一覧 != null)
+                        if (0 < list.Count) 締切予定時刻テーブル = list.ToArray();
+                        if (締切予定時刻テーブル != null && レース一覧 != null)
                         {
                             foreach (var race in レース一覧)
                             {
@@ -2052,7 +2052,7 @@ namespace boatrace
                                 }
                             }
                         }
-                        else if (レース番号 <= 締切予定時刻テーブル.Length && 締切予定時刻 != 締切予定時刻テーブル[レース番号 - 1])
+                        else if (締切予定時刻テーブル != null && レース番号 <= 締切予定時刻テーブル.Length && 締切予定時刻 != 締切予定時刻テーブル[レース番号 - 1])
                         {
                             AppUtil.Put(AppUtil.information, $"{レースコード} {締切予定時刻:HH:mm} => {締切予定時刻テーブル[レース番号 - 1]:HH:mm}");
                             締切予定時刻 = 締切予定時刻テーブル[レース番号 - 1];
