@@ -88,6 +88,19 @@ namespace boatrace.Tests
         }
 
         [Fact]
+        public void TextVoteTakesTodaysRaceWhileItIsOpen()
+        {
+            var tomorrow = TomorrowsRaces().First(r => r.レース番号 == 12);
+            var today = TestRaces.Add(DateTime.Today.AddDays(1).AddSeconds(-1), tomorrow.開催場, 12);
+            try
+            {
+                Assert.Equal(-1, レース情報.GetInstance().ParseVote(true, $"{today.開催場} 12R 1-2-3 ¥100", out var votes, out _, out _, out _, out _));
+                Assert.Same(today, votes.Single().race);
+            }
+            finally { TestRaces.Remove(today); }
+        }
+
+        [Fact]
         public void BadRaceNumberIsShownWhereItStands()
         {
             var race = TomorrowsRaces().First();

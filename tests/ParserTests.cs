@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 using Custom;
@@ -57,6 +58,38 @@ namespace boatrace.Tests
         }
 
         [Fact]
+        public void JsonAfterAByteOrderMarkReadsOnlyItsData()
+        {
+            // A short text with a mark, read into the buffer that a longer one filled before.
+            var json = new JSON();
+            Assert.Equal(5, ((List<object>)json.Parse(new MemoryStream(Encoding.UTF8.GetBytes("[1,2,3,4,5]")))).Count);
+            Assert.Equal(new List<object> { 7L }, json.Parse(new MemoryStream(new byte[] { 0xEF, 0xBB, 0xBF }.Concat(Encoding.UTF8.GetBytes("[7]")).ToArray())));
+            Assert.Equal(3, ((List<object>)json.Parse(new MemoryStream(Encoding.Unicode.GetBytes("[1,2,3]")), false)).Count);
+            Assert.Equal(new List<object> { 7L }, json.Parse(new MemoryStream(new byte[] { 0xFF, 0xFE }.Concat(Encoding.Unicode.GetBytes("[7]")).ToArray())));
+        }
+
+        [Fact]
+        public void HtmlScriptsAndTagSearches()
+        {
+            var html = new CheatHtml("<td>a</td><SCRIPT>if (a<b) x();</SCRIPT><p>text</p><script>late<b>");
+            int p = html.nextElementByTagName(0, "p");
+            Assert.Equal("text", html.getContent(p));
+            Assert.Equal("if (a<b) x();", html.getContent(html.nextElementByTagName(0, "script")));
+            Assert.Equal("late<b>", html.getContent(html.nextElementByTagName(p, "script")));
+            // A hit on the first or the last row ends the search for the next name.
+            Assert.Equal(-1, html.prevElementByTagName(p, "td", "tr"));
+            Assert.Equal(-1, new CheatHtml("<a>x<b>y").nextElementByTagName(0, "b", "a"));
+        }
+
+        [Fact]
+        public void FtpListingTimeOfTodayIsThisYear()
+        {
+            var today = DateTime.Today;
+            var fields = new[] { "-rw-r--r--", "1", "u", "g", "10", FtpWeb.months.First(m => m.Value == today.Month).Key, today.Day.ToString(), "23:59", "a.log" };
+            Assert.Equal(today.AddHours(23).AddMinutes(59), FtpWeb.Details2DateTime(fields));
+        }
+
+        [Fact]
         public void CsvReadsQuotedFields()
         {
             var csv = new CSV();
@@ -64,6 +97,7 @@ namespace boatrace.Tests
             Assert.Equal(new[] { "a", "b,c", "say \"hi\"" }, csv.ReadFields());
             Assert.Equal(new[] { "two\nlines", "", "x" }, csv.ReadFields());
             Assert.Null(csv.ReadFields());
+            Assert.Equal(new[] { "a", "two\nlines \"q\"", "b" }, CSV.ReadFields("a,\"two\nlines \"\"q\"\"\",b"));
         }
 
         [Fact]

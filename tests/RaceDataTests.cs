@@ -64,6 +64,10 @@ namespace boatrace.Tests
             var again = new レース(race.締切予定時刻, race.開催場, race.レース番号);
             again.CacheRead();
             Assert.Equal(race.選手s.Select(r => r.全国勝率), again.選手s.Select(r => r.全国勝率));
+            // A racer slot left empty by the card is passed over when the course records start.
+            race.選手s[0] = null;
+            race.CreateDownloadThreadコース別成績();
+            Assert.Equal(0, race.goalコース別成績 & 1);
         }
 
         [Fact]

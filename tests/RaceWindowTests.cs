@@ -118,6 +118,30 @@ namespace boatrace.Tests
                 window.Settle();
                 Assert.Equal(race.三連単買い目s["1-2-3"].オッズ, window.Do(f => odds[2, 0].Value));
                 Assert.Equal(race.三連単買い目s["6-5-4"].オッズ, window.Do(f => odds[17, 19].Value));
+                // The lower ten rows are labelled with their third boats too.
+                Assert.Equal(4, window.Do(f => odds[16, 19].Value));
+            }
+        }
+
+        [Fact]
+        public void BetTypeChangeDropsThePicksOfRowsItHides()
+        {
+            var race = LaterRace();
+            Assert.NotNull(race.Download３連単());
+            Assert.NotNull(race.Download２連単複());
+            using (var window = new WindowHost<Form_レース>(() => new Form_レース(race, null)))
+            {
+                Press(window, "投票");
+                window.Do(f => window.Field<ComboBox>("comboBox_投票方法").SelectedItem = VoteMethod.オッズ人気順投票);
+                var popularity = window.Field<DataGridView>("popularityGridView");
+                var click = typeof(Form_レース).GetMethod("PopularityGridClick", BindingFlags.NonPublic | BindingFlags.Instance);
+                window.Do(f => click.Invoke(f, new object[] { popularity, new DataGridViewCellEventArgs(1, 15) }));
+                window.Do(f => window.Field<ComboBox>("comboBox_勝式").SelectedItem = Kachishiki.二連複);
+                window.Do(f => click.Invoke(f, new object[] { popularity, new DataGridViewCellEventArgs(1, 0) }));
+                window.Do(f => window.Field<Button>("button_候補").PerformClick());
+                var candidates = window.Field<DataGridView>("candidateGridView");
+                Assert.Equal(new[] { window.Do(f => popularity[1, 0].Value) },
+                    window.Do(f => candidates.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[1].Value).ToList()));
             }
         }
     }

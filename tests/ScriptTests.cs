@@ -107,6 +107,7 @@ public class {className}
     {{
         System.IO.File.WriteAllText(@""{marker}"", ((boatrace.レース)args[0]).レースコード);
     }}
+    public void Dispose() {{ System.IO.File.WriteAllText(@""{marker}.disposed"", """"); }}
 }}";
 
         [Fact]
@@ -128,16 +129,20 @@ public class {className}
             var listener = new Thread(userhandler.Listen);
             listener.Start();
             var race = new レース(new DateTime(2031, 3, 4, 12, 0, 0), JyoCode.多摩川, 4);
+            var later = new レース(new DateTime(2031, 3, 4, 12, 30, 0), JyoCode.多摩川, 5);
             userhandler.Do("Prediction", race);
-            for (int i = 0; i < 100 && !File.Exists(marker); i++) Thread.Sleep(100);
+            // The requests queued before the closing one still run, and it disposes the add-ons.
+            userhandler.Do("Prediction", later);
             userhandler.Do(null, null);
             listener.Join(5000);
             userhandler.Dispose();
             var hooked = File.Exists(marker) ? File.ReadAllText(marker) : null;
+            bool disposed = File.Exists(marker + ".disposed");
             bool expiredRan = File.Exists(expiredMarker);
             Directory.Delete(folder, true);
 
-            Assert.Equal(race.レースコード, hooked);
+            Assert.Equal(later.レースコード, hooked);
+            Assert.True(disposed);
             // Its licence refused, the add-on that takes three parameters stays unconstructed.
             Assert.False(expiredRan);
         }

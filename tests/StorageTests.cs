@@ -43,6 +43,13 @@ namespace boatrace.Tests
             Assert.Same(race, read[vote.id].race);
             Assert.Equal(vote.tickets[0].ToString(), read[vote.id].tickets[0].ToString());
             Assert.DoesNotContain("三連単", File.ReadAllText(new Cache(race.締切予定時刻.ToString("yyyyMMdd")).cachepath));
+
+            // A later line changes the vote's status.
+            vote.status = 投票.Status.投票エラー;
+            投票.AppendLines(new List<string> { vote.ToLine() }, race.締切予定時刻);
+            read = 投票.ExpandLines(race.締切予定時刻);
+            Assert.Equal(投票.Status.投票エラー, read[vote.id].status);
+            Assert.Null(read[vote.id].argument);
         }
 
         [Fact]

@@ -27,5 +27,14 @@ namespace boatrace.Tests
         }
 
         public static レース Add(DateTime deadline, JyoCode venue, int number) => Add(new レース(deadline, venue, number));
+
+        public static void Remove(レース race)
+        {
+            lock (table)
+            {
+                var days = (Dictionary<DateTime, Dictionary<JyoCode, Dictionary<int, レース>>>)table.GetValue(レース情報.GetInstance());
+                days[race.締切予定時刻.Date][race.開催場].Remove(race.レース番号);
+            }
+        }
     }
 }

@@ -97,7 +97,7 @@ namespace boatrace
 					{
 						foreach(var racer in r.選手s)
 						{
-							if(racer.登録番号 == 登録番号)
+							if(racer != null && racer.登録番号 == 登録番号)
 							{
 								if(racer.コース別進入率 != null && racer.集計期間 != null)
 								{
@@ -370,9 +370,9 @@ namespace boatrace
 					if(data[1] != null)
 					{
 						var l1 = new List<double>();
-						foreach(var d in (List<Object>)data[1])
+						foreach(double d in (List<Object>)data[1])
 						{
-							l1.Add(Convert.ToDouble(d));
+							l1.Add(d);
 						}
 						コース別進入率 = l1.AsReadOnly();
 					}
@@ -393,7 +393,7 @@ namespace boatrace
 
 								foreach(var d in (List<object>)l2)
 								{
-									l3.Add(Convert.ToDouble(d));
+									l3.Add((double)d);
 								}
 							}
 						}
@@ -403,9 +403,9 @@ namespace boatrace
 					if(data[3] != null)
 					{
 						var l1 = new List<double>();
-						foreach(var d in (List<Object>)data[3])
+						foreach(double d in (List<Object>)data[3])
 						{
-							l1.Add(Convert.ToDouble(d));
+							l1.Add(d);
 						}
 						コース別平均スタートタイミング = l1.AsReadOnly();
 					}
@@ -413,9 +413,9 @@ namespace boatrace
 					if(data[4] != null)
 					{
 						var l1 = new List<double>();
-						foreach(var d in (List<Object>)data[4])
+						foreach(double d in (List<Object>)data[4])
 						{
-							l1.Add(Convert.ToDouble(d));
+							l1.Add(d);
 						}
 						コース別スタート順 = l1.AsReadOnly();
 					}
