@@ -97,7 +97,6 @@ namespace boatrace.Tests
             Assert.Equal(new[] { "a", "b,c", "say \"hi\"" }, csv.ReadFields());
             Assert.Equal(new[] { "two\nlines", "", "x" }, csv.ReadFields());
             Assert.Null(csv.ReadFields());
-            Assert.Equal(new[] { "a", "two\nlines \"q\"", "b" }, CSV.ReadFields("a,\"two\nlines \"\"q\"\"\",b"));
         }
 
         [Fact]

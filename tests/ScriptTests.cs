@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Custom;
 using Xunit;
 
@@ -57,6 +58,31 @@ public class テスト本命 : ImitationScript
             Assert.Equal(new[] { 2, 1 }, bets.データ.Select(d => d.金額));
             Assert.Equal(race.三連単買い目s["1-2-3"].オッズ, bets.データ[0].oddsValue);
             Assert.Equal("arg", ss.comment);
+        }
+
+        [Fact]
+        public void ScriptPageAllowsVotingAfterARunWithBetsOnly()
+        {
+            Assert.True(registered.Value);
+            var race = RaceDataTests.ClosedRace(DateTime.Now.AddDays(-5).ToString("yyyyMMdd"));
+            race.Download３連単();
+            using (var window = new WindowHost<Form_レース>(() => new Form_レース(race, null)))
+            {
+                window.Do(f => f.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<Button>()).First(b => b.Text == "スクリプト").PerformClick());
+                var page = window.Field<Page>("page");
+                var combo = (ComboBox)typeof(Page_スクリプト).GetField("comboBox_スクリプト", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page);
+                var run = typeof(Page_スクリプト).GetMethod("Button_スクリプト実行_Click", BindingFlags.NonPublic | BindingFlags.Instance);
+                foreach (var (name, allowed) in new[] { ("テスト本命", true), ("テスト例外", false) })
+                {
+                    window.Do(f => combo.Text = name);
+                    window.Form.BeginInvoke(new Action(() => run.Invoke(page, new object[] { null, EventArgs.Empty })));
+                    // Each run ends with a message box, closed as the user closes it.
+                    Form box = null;
+                    for (int i = 0; i < 100 && (box = Application.OpenForms.Cast<Form>().FirstOrDefault(b => b.Modal)) == null; i++) Thread.Sleep(100);
+                    box.Invoke(new Action(box.Close));
+                    Assert.Equal(allowed, window.Do(f => window.Field<Button>("button_候補").Enabled));
+                }
+            }
         }
 
         [Fact]

@@ -207,7 +207,9 @@ namespace Custom
                         } else throw new Exception( "Can not find ':' in member." );
  
                         // A repeated key keeps its last value.
-                        o[(string)k] = Parse( tr );
+                        object pv = Parse( tr );
+                        if (pv != null && pv.GetType() == typeof( char )) throw new Exception( "element next to character ':' cannot be found." );
+                        o[(string)k] = pv;
 
                         object p = Parse( tr );
                         if (p != null && p.GetType() == typeof( char )) {
