@@ -190,8 +190,10 @@ namespace boatrace
             }
 
             // Thread.Abort is available on .NET Framework. Newer runtimes throw
-            // PlatformNotSupportedException instead.
+            // PlatformNotSupportedException instead. Receiver logs the abort through sw, so sw is
+            // closed only once it has ended.
             this.receiveThread.Abort();
+            this.receiveThread.Join(1000);
 
         EXIT:
 
