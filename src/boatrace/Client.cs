@@ -114,11 +114,10 @@ namespace boatrace {
 					px.DisposeLocalCopyOfClientHandle();
 					pi.DisposeLocalCopyOfClientHandle();
 				} catch {
-					// A worker that did not start ends this attempt with its pipes released.
+					// A worker that did not start gets no reply, so the attempt counts as a fault and
+					// ends through Terminate below.
 					pipeClient.Dispose();
 					pipeClient = null;
-					Terminate();
-					throw;
 				}
 			} else {
 				server = new Server();
@@ -201,7 +200,7 @@ namespace boatrace {
 				pipeClient.WaitForExit();
 				pipeClient.Close();
 				pipeClient = null;
-			} else {
+			} else if( server != null ) {
 				server.WaitForExit();
 			}
 
