@@ -66,8 +66,9 @@ namespace boatrace.Tests
             Assert.Equal(race.選手s.Select(r => r.全国勝率), again.選手s.Select(r => r.全国勝率));
             // A racer slot left empty by the card is passed over when the course records start.
             race.選手s[0] = null;
-            race.CreateDownloadThreadコース別成績();
-            Assert.Equal(0, race.goalコース別成績 & 1);
+            race.goalコース別成績 = 1;
+            Assert.False(race.CreateDownloadThreadコース別成績());
+            Assert.Equal(0, race.goalコース別成績);
         }
 
         [Fact]
