@@ -78,7 +78,7 @@ public class テスト本命 : ImitationScript
                     window.Form.BeginInvoke(new Action(() => run.Invoke(page, new object[] { null, EventArgs.Empty })));
                     // Each run ends with a message box, closed as the user closes it.
                     Form box = null;
-                    for (int i = 0; i < 100 && (box = Application.OpenForms.Cast<Form>().FirstOrDefault(b => b.Modal)) == null; i++) Thread.Sleep(100);
+                    for (int i = 0; i < 100 && (box = window.Do(f => Application.OpenForms.Cast<Form>().FirstOrDefault(b => b.Modal))) == null; i++) Thread.Sleep(100);
                     box.Invoke(new Action(box.Close));
                     Assert.Equal(allowed, window.Do(f => window.Field<Button>("button_候補").Enabled));
                 }
