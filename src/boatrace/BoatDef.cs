@@ -14,7 +14,7 @@ namespace boatrace
         {
             JyoCode i = JyoCode.トップページ;
             // With no matching name, the value the loop stopped at is returned, not トップページ.
-            for (; (int)i < 25; i++)
+            for (; i < JyoCode.不明; i++)
             {
                 if (i.ToString() == s)
                 {
@@ -29,7 +29,7 @@ namespace boatrace
             // Half- and full-width 2 and 3 become 二 and 三, so "2連単" and "２連単" both match 二連単.
             s = s.Trim().Replace("2", "二").Replace("3", "三").Replace("２", "二").Replace("３", "三");
             Kachishiki i = Kachishiki.単勝;
-            for (; (int)i < 8; i++)
+            for (; i < Kachishiki.不明; i++)
             {
                 if (i.ToString() == s)
                 {
@@ -76,7 +76,7 @@ namespace boatrace
         {
             s = s.Trim();
             Lane i = Lane.白;
-            for (; (int)i < 7; i++)
+            for (; i < Lane.不明; i++)
             {
                 if (i.ToString() == s)
                 {

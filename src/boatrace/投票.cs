@@ -941,7 +941,7 @@ namespace boatrace
 			this.買い目 = 買い目;
 
 			// 選択レース must be a レース, or the cast throws.
-			var a = (レース)(object)選択レース;
+			var a = (レース)選択レース;
 			this.minmaxOddsValue = new string[2];
 
 			bool found = false;

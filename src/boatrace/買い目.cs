@@ -409,7 +409,7 @@ namespace boatrace
                 // データ unchanged.
                 this.データ.Add(new 買い目データ(this, this.選択レース, 金額, 買い目, 勝式));
                 return true;
-            } catch (Exception e) {
+            } catch (Exception) {
                 return false;
             }
         }
@@ -427,7 +427,7 @@ namespace boatrace
             try {
                 this.データ.Add(new 買い目データ(this, this.選択レース, 金額, 買い目, 勝式));
                 return true;
-            } catch (Exception e) {
+            } catch (Exception) {
                 return false;
             }
         }
@@ -441,7 +441,7 @@ namespace boatrace
             try {
                 this.データ.Add(new 買い目データ(this, this.選択レース, 金額, 買い目, null));
                 return true;
-            } catch (Exception e) {
+            } catch (Exception) {
                 return false;
             }
         }
@@ -634,7 +634,7 @@ namespace boatrace
                     // the race makes the method return false.
                     this.finalForm = this.finalForm.Replace(印.ToString(), race.印(印.ToString()).枠番.ToString());
                 }
-            } catch (Exception e) {
+            } catch (Exception) {
                 return false; // raceが不適切な時
             }
             switch (this.kachishiki) {
