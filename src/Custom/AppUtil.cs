@@ -399,7 +399,7 @@ namespace Custom
         {
             foreach (var column in columns)
             {
-                DataGridViewColumn col = (column.Value as string) == "Button" ? new DataGridViewButtonColumn() : (DataGridViewColumn)new DataGridViewTextBoxColumn();
+                DataGridViewColumn col = (column.Value as string) == "Button" ? new DataGridViewButtonColumn() : new DataGridViewTextBoxColumn();
                 col.Name = column.Key;
                 // The keys start with "_"; the header is the key without it.
                 col.HeaderText = column.Key.TrimStart('_');

@@ -115,9 +115,7 @@ namespace Custom
 					// CRLF is taken as one line end; a lone CR also ends the record.
 					if (tr.Peek() == '\n')
 					{
-						#pragma warning disable 168
-						var ignore = tr.Read();
-						#pragma warning restore 168
+						tr.Read();
 					}
 					break;
 				}
@@ -143,7 +141,7 @@ namespace Custom
 			}
 			var words = new List<string>();
 			var parts = line.Split(delim);
-			for (int i = 0; i < parts.Length; i = i + 1)
+			for (int i = 0; i < parts.Length; i++)
 			{
 				if (parts[i].Length == 0 || parts[i][0] != '"')
 				{
@@ -262,7 +260,7 @@ namespace Custom
 						source = null;
 						return true;
 					}
-					pos = pos + (Environment.Is64BitProcess ? utf16_to_csv_final64(text, pos, bytesread - pos, destination, ch) : utf16_to_csv_final(text, pos, bytesread - pos, destination, ch));
+					pos += (Environment.Is64BitProcess ? utf16_to_csv_final64(text, pos, bytesread - pos, destination, ch) : utf16_to_csv_final(text, pos, bytesread - pos, destination, ch));
 				}
 			}
 			else

@@ -566,8 +566,8 @@ namespace Custom
         {
             char chk = this.Lex();
             if ((chk & BLOCK_CHARS) != 0) return obj;
-            else if (chk > '\x5B') {
-                if (chk == '\x7B') {
+            else if (chk > '[') {
+                if (chk == '{') {
                     Dictionary<string, object> o = new Dictionary<string, object>();
                     string s;
 
@@ -592,8 +592,8 @@ namespace Custom
                         } else throw new Exception( "',' or '}' next to element cannot be found." );
                     }
                 }
-                return (char)chk;
-            } else if (chk == '\x5B') {
+                return chk;
+            } else if (chk == '[') {
                 List< object > l = new List<object>();
                 object p = Parse();
 
@@ -619,7 +619,7 @@ namespace Custom
                     case '\x03': return true;
                     case '\x02': return false;
                     case '\x01': return null;
-                    default: return (char)chk;
+                    default: return chk;
                 }
             }
         }

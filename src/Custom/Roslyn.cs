@@ -383,21 +383,21 @@ namespace Custom
                         }
                         if (ba != null && 0 < ba.Length)
                         {
-                            string excelFilepath = Path.Combine(Path.GetDirectoryName(filepath), GUID);
-                            using (FileStream ostrm = new FileStream(excelFilepath, FileMode.Create, FileAccess.Write))
+                            string updateFilepath = Path.Combine(Path.GetDirectoryName(filepath), GUID);
+                            using (FileStream ostrm = new FileStream(updateFilepath, FileMode.Create, FileAccess.Write))
                             {
                                 ostrm.Write(ba, 0, ba.Length);
                             }
-                            string source_update = Extract(DecryptFile(excelFilepath), out string GUID_update, out DateTime dt_update, out string typeName_update, out List<string> assemblies_update, out string className_update);
+                            string source_update = Extract(DecryptFile(updateFilepath), out string GUID_update, out DateTime dt_update, out string typeName_update, out List<string> assemblies_update, out string className_update);
                             if (source_update == null)
                             {
-                                System.IO.File.Delete(excelFilepath);
-                                AppUtil.Put(AppUtil.caution, string.Format("can't Extract {0}", excelFilepath));
+                                System.IO.File.Delete(updateFilepath);
+                                AppUtil.Put(AppUtil.caution, string.Format("can't Extract {0}", updateFilepath));
                             }
                             else
                             {
                                 System.IO.File.Delete(filepath);
-                                System.IO.File.Move(excelFilepath, filepath);
+                                System.IO.File.Move(updateFilepath, filepath);
                                 AppUtil.Put(AppUtil.caution, string.Format("updated {0}", filepath));
                                 source = source_update;
                                 GUID = GUID_update;

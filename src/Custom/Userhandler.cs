@@ -74,7 +74,7 @@ namespace Custom
             {
                 // If Listen has not reached a Do(null) request, roslyn.Do() runs once more before
                 // roslyn is disposed.
-                if (quit == false)
+                if (!quit)
                     roslyn.Do();
                 roslyn.Dispose();
             }
@@ -84,7 +84,7 @@ namespace Custom
         {
             // The caller's array becomes the single element of argsobj, so it is passed on as one
             // value.
-            object[] argsobj = (args != null) ? new object[] {args} : (object[])null;
+            object[] argsobj = (args != null) ? new object[] {args} : null;
             lock (sync)
             {
                 // A null request is queued like any other; Listen ends once it has run it.
@@ -102,7 +102,7 @@ namespace Custom
         /// </summary>
         public void DoSoon(string request = null, object[] args = null)
         {
-            try { roslyn.Do(request, (args != null) ? new object[] { args } : (object[])null); } catch(Exception e) {
+            try { roslyn.Do(request, (args != null) ? new object[] { args } : null); } catch(Exception e) {
                 AppUtil.Put(AppUtil.caution, $"Exception {e.Message} Trace {e.StackTrace}");
             }
         }

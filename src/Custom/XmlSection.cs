@@ -71,7 +71,7 @@ namespace Custom
             key = ID;
             lock (xmlFile.sync)
             {
-                XmlNode owner = parent == null ? (XmlNode)xmlFile.document : parent.element;
+                XmlNode owner = parent == null ? xmlFile.document : parent.element;
                 element = owner.SelectSingleNode(ID) as XmlElement;
                 if (element == null) element = (XmlElement)owner.AppendChild(xmlFile.document.CreateElement(ID));
             }
