@@ -183,7 +183,7 @@ namespace boatrace
 
         ConditionTab 条件追加(Category category, string key)
         {
-            return category == Category.レース条件 ? (ConditionTab)TabPage_レース条件.AddPage(tabControl, key) : TabPage_買い目条件.AddPage(tabControl, key);
+            return category == Category.レース条件 ? TabPage_レース条件.AddPage(tabControl, key) : TabPage_買い目条件.AddPage(tabControl, key);
         }
 
         /// <summary>Shows the script's conditions as tabs, in order.</summary>

@@ -236,7 +236,7 @@ namespace boatrace
         void 文字投票()
         {
             var kernel = レース情報.GetInstance();
-            int length = kernel.ParseVote(true, textBox_投票.Text, out var votes, out int lineNo, out int fieldNo, out int columnNo, out string message);
+            int length = kernel.ParseVote(true, textBox_投票.Text, out var votes, out int lineNo, out _, out int columnNo, out string message);
             if (length < 0)
             {
                 kernel.AddCandidate(votes);

@@ -199,7 +199,7 @@ namespace boatrace
             DateTime dt = _dt == null ? DateTime.Now.AddMilliseconds(clockDelay) : (DateTime)_dt;
             if (dt <= race.締切予定時刻.AddMinutes(結果待ち1)) return false;
 
-            string reportString = null;
+            string reportString;
             if (race.締切予定時刻.AddMinutes(結果待ち2) < dt)
             {
                 if (race.着順 != null) return false;
@@ -1659,7 +1659,7 @@ namespace boatrace
                 if (nocode != null)
                 {
                     form.SendMessage((int)Form_メイン.MSG.NOCODE_SCRIPT_START, 0, 0);
-                    Script.スクリプト追加(nocode.localConfig.key, (ImitationScript)nocode.noCodeScript);
+                    Script.スクリプト追加(nocode.localConfig.key, nocode.noCodeScript);
                     nocode.PostMessage(nocode.noMenu ? (int)Form_NoCodeScript.MSG.INITIALIZE_SCRIPT : (int)Form_NoCodeScript.MSG.INITIALIZE_UIMAP, 0, 0);
                 }
                 nocode.isRunning = true;
@@ -2375,7 +2375,6 @@ namespace boatrace
                                 message = "配分資金が指定されていません";
                                 return lexer.LastField(out lineNo, out fieldNo, out columnNo);
                             }
-                            tickets = new List<舟券>();
                         }
                         if (!Script.スクリプト一覧().Contains(token))
                         {

@@ -47,8 +47,7 @@ namespace boatrace
 			//
 			ControlUtil.DefaultSetting(dataGridView);
 			dataGridView.Location = new Point(12, parent.subGridTop2);
-			dataGridView.Anchor =
-				((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Left)));
+			dataGridView.Anchor = AnchorStyles.Top | AnchorStyles.Left;
 			dataGridView.ColumnHeadersHeightSizeMode = System.Windows.Forms.DataGridViewColumnHeadersHeightSizeMode.AutoSize;
 			dataGridView.Columns.AddRange(new DataGridViewColumn[] {
 				new DataGridViewTextBoxColumn(), //0
@@ -603,7 +602,7 @@ namespace boatrace
 							// rowIndex advances for every combination, with or without odds;
 							// missing odds pass null.
 							parent.RedOrDefault(oddsDataGrid_3[3 * i + 2, rowIndex++],
-								parent.race.三連単買い目s != null && parent.race.三連単買い目s.ContainsKey(s) ? (object)parent.race.三連単買い目s[s].オッズ : null);
+								parent.race.三連単買い目s != null && parent.race.三連単買い目s.ContainsKey(s) ? parent.race.三連単買い目s[s].オッズ : null);
 						}
 					}
 				}

@@ -35,7 +35,7 @@ namespace boatrace
             // 
             // dataGridView
             // 
-            this.dataGridView.Anchor = ( (AnchorStyles)( ( ( AnchorStyles.Top | AnchorStyles.Bottom )| AnchorStyles.Left )| AnchorStyles.Right ) );
+            this.dataGridView.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             this.dataGridView.ColumnHeadersHeightSizeMode = System.Windows.Forms.DataGridViewColumnHeadersHeightSizeMode.AutoSize;
             this.dataGridView.Columns.AddRange(new System.Windows.Forms.DataGridViewColumn[] {
             new System.Windows.Forms.DataGridViewTextBoxColumn(),
@@ -97,7 +97,7 @@ namespace boatrace
             // 
             // comboBox_スクリプト
             // 
-            this.comboBox_スクリプト.Anchor = ( (AnchorStyles)( ( AnchorStyles.Bottom | AnchorStyles.Left ) ) );
+            this.comboBox_スクリプト.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
             this.comboBox_スクリプト.FormattingEnabled = true;
             {
                 // A null list leaves the combo box empty.
@@ -121,7 +121,7 @@ namespace boatrace
             this.comboBox_スクリプト.TabIndex = 35;
             this.comboBox_スクリプト.TextChanged += new System.EventHandler( this.comboBox_スクリプト_TextChanged );
 
-            this.button_スクリプト実行.Anchor = ( (AnchorStyles)( ( AnchorStyles.Bottom | AnchorStyles.Left ) ) );
+            this.button_スクリプト実行.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
             this.button_スクリプト実行.Enabled = false;
             this.button_スクリプト実行.FlatStyle = FlatStyle.System;
 
@@ -250,7 +250,7 @@ namespace boatrace
             // The run button needs three things: authorisation, or the scheduled closing time at
             // or before now plus clockDelay milliseconds; a script chosen; and all five odds sets
             // loaded.
-            this.button_スクリプト実行.Enabled = ( Custom.BrivoNia.isAuthOK || parent.race.締切予定時刻 <= DateTime.Now.AddMilliseconds( (double)レース情報.GetInstance().clockDelay ) ) && 0 <= this.comboBox_スクリプト.SelectedIndex && parent.race.三連単買い目s != null && parent.race.三連複買い目s != null && parent.race.二連単買い目s != null && parent.race.二連複買い目s != null && parent.race.単勝買い目s != null;
+            this.button_スクリプト実行.Enabled = ( Custom.BrivoNia.isAuthOK || parent.race.締切予定時刻 <= DateTime.Now.AddMilliseconds( レース情報.GetInstance().clockDelay ) ) && 0 <= this.comboBox_スクリプト.SelectedIndex && parent.race.三連単買い目s != null && parent.race.三連複買い目s != null && parent.race.二連単買い目s != null && parent.race.二連複買い目s != null && parent.race.単勝買い目s != null;
         }
         //========================================================================================================================
         //

@@ -47,7 +47,7 @@ namespace boatrace
 			// dataGridView_投票
 			// 
 			ControlUtil.DefaultSetting(dataGridView_投票);
-			this.dataGridView_投票.Anchor = ((AnchorStyles)(((AnchorStyles.Top | AnchorStyles.Bottom) | AnchorStyles.Left) | AnchorStyles.Right));
+			this.dataGridView_投票.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 			this.dataGridView_投票.Columns.AddRange(
 				new DataGridViewColumn[]
 				{
@@ -121,7 +121,7 @@ namespace boatrace
 			// dataGridView
 			// 
 			ControlUtil.DefaultSetting(dataGridView);
-			this.dataGridView.Anchor = ((AnchorStyles)(((AnchorStyles.Top | AnchorStyles.Bottom) | AnchorStyles.Left) | AnchorStyles.Right));
+			this.dataGridView.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 			this.dataGridView.Location = new Point(12, parent.subGridTop);
 			this.dataGridView.RowTemplate.Height = 21;
 			this.dataGridView.CellContentClick += new DataGridViewCellEventHandler(this.CellContentClick);
@@ -181,7 +181,7 @@ namespace boatrace
 			// dataGridView_着順
 			// 
 			ControlUtil.DefaultSetting(dataGridView_着順);
-			this.dataGridView_着順.Anchor = ((AnchorStyles)(((AnchorStyles.Bottom | AnchorStyles.Left) | AnchorStyles.Right)));
+			this.dataGridView_着順.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 			this.dataGridView_着順.Columns.AddRange(
 				new DataGridViewColumn[]
 				{
@@ -222,7 +222,7 @@ namespace boatrace
 			// dataGridView_払戻
 			// 
 			ControlUtil.DefaultSetting(dataGridView_払戻);
-			this.dataGridView_払戻.Anchor = ((AnchorStyles)(((AnchorStyles.Bottom | AnchorStyles.Left) | AnchorStyles.Right)));
+			this.dataGridView_払戻.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 			this.dataGridView_払戻.Columns.AddRange(
 				new DataGridViewColumn[]
 				{
@@ -247,7 +247,7 @@ namespace boatrace
 			// dataGridView_気象
 			// 
 			ControlUtil.DefaultSetting(dataGridView_気象);
-			this.dataGridView_気象.Anchor = ((AnchorStyles)(((AnchorStyles.Bottom | AnchorStyles.Left) | AnchorStyles.Right)));
+			this.dataGridView_気象.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 			this.dataGridView_気象.Columns.AddRange(
 				new DataGridViewColumn[]
 				{
@@ -268,7 +268,7 @@ namespace boatrace
 			// dataGridView_返還
 			// 
 			ControlUtil.DefaultSetting(dataGridView_返還);
-			this.dataGridView_返還.Anchor = ((AnchorStyles)(((AnchorStyles.Bottom | AnchorStyles.Left) | AnchorStyles.Right)));
+			this.dataGridView_返還.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 			this.dataGridView_返還.Columns.AddRange(
 				new DataGridViewColumn[]
 				{
@@ -512,7 +512,7 @@ namespace boatrace
 					{
 						// Evaluate may return null, which leaves the odds cell empty.
 						データ d = tkt.Evaluate(parent.race);
-						(this.dataGridView_投票[2, i]).Value = d == null ? null : (object)d.オッズ;
+						(this.dataGridView_投票[2, i]).Value = d == null ? null : d.オッズ;
 					}
 					else
 					{

@@ -60,7 +60,7 @@ namespace boatrace
             ControlUtil.DefaultSetting(dataGridView);
 
             this.dataGridView.Location = new System.Drawing.Point(12, parent.subGridTop2);
-            this.dataGridView.Anchor = ((AnchorStyles)(AnchorStyles.Top | AnchorStyles.Left));
+            this.dataGridView.Anchor = AnchorStyles.Top | AnchorStyles.Left;
             this.dataGridView.Columns.AddRange(new DataGridViewColumn[] {
             this.Column1,
             this.Column2,

@@ -42,7 +42,7 @@ namespace boatrace
             Dictionary<string, object> boatMapList = (Dictionary<string, object>) source["absentBoatDetailMap"];
             // Keys are boat numbers as strings, and each boat lands at index boatNo - 1. Entries
             // whose key is not a number or whose value does not parse are skipped without error.
-            foreach (var item in (Dictionary<string, object>) boatMapList)
+            foreach (var item in boatMapList)
             {
                 try
                 {
@@ -158,7 +158,7 @@ namespace boatrace
                     isLastDate = (bool) ((Dictionary<string, object>) item.Value)["isLastDate"];
                     Dictionary<string, object> raceMapList =
                         (Dictionary<string, object>) ((Dictionary<string, object>) item.Value)["hatsubaiDetailMapByRace"];
-                    foreach (var item2 in (Dictionary<string, object>) raceMapList)
+                    foreach (var item2 in raceMapList)
                     {
                         try
                         {

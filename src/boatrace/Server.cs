@@ -274,15 +274,15 @@ namespace boatrace
                                 // more, the fourth field goes to AuthInfo and the last field is
                                 // the flag. For example, "a\vb\vc\vtrue" gives a null fourth value
                                 // and a true flag.
-                                string[] lemp = temp.Split((char)0x0B);
+                                string[] fields = temp.Split('\v');
 
-                                if (3 < lemp.Length)
+                                if (3 < fields.Length)
                                 {
-                                    this.authinfo = (4 < lemp.Length) ? new AuthInfo(lemp[0], lemp[1], lemp[2], lemp[3]) : new AuthInfo(lemp[0], lemp[1], lemp[2], null);
+                                    this.authinfo = (4 < fields.Length) ? new AuthInfo(fields[0], fields[1], fields[2], fields[3]) : new AuthInfo(fields[0], fields[1], fields[2], null);
                                     // The flag is true only for the exact text "true". Anything
                                     // else, including "True", counts as false.
                                     if (this.selenium != null) this.selenium.Dispose();
-                                    this.selenium = new Selenium(ID, this.authinfo, lemp[lemp.Length - 1] == "true");
+                                    this.selenium = new Selenium(ID, this.authinfo, fields[fields.Length - 1] == "true");
 
                                     try
                                     {

@@ -900,8 +900,8 @@ namespace boatrace
 
 			if(String.IsNullOrEmpty(血液型))
 			{
-				int i = 0;
-				int end = 0;
+				int i;
+				int end;
 				if(0 <= (i = doc.nextElementByTagName(0, "dl")))
 				{
 					if(0 <= (end = doc.nextElementByTagName(i, "/dl")))

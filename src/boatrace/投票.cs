@@ -394,7 +394,7 @@ namespace boatrace
 
 			レース情報 レース情報 = レース情報.GetInstance();
 			DateTime now = DateTime.Now;
-			DateTime d = now.AddMilliseconds((double)レース情報.clockDelay);
+			DateTime d = now.AddMilliseconds(レース情報.clockDelay);
 			Config config = Config.GetInstance();
 			if (this.isSoon)
 			{
@@ -404,11 +404,11 @@ namespace boatrace
 				// 10:16:30, and d 10:15:20 gives 10:15:30. A vote for a later day uses that day's
 				// first deadline minus oddsAcquisitionRange minutes, then subtracts the same
 				// seconds.
-				this.voteTime = ((!(this.race.締切予定時刻.Date <= d)) ? レース情報.初レース締切時刻(this.race.締切予定時刻).AddMinutes((double)(-(double)config.oddsAcquisitionRange)) : new DateTime(d.Year, d.Month, d.Day, d.Hour, d.Minute, 0).AddMinutes((double)((60 <= d.Second + config.accTiming % 60) ? 2 : 1))).AddSeconds((double)(-(double)(config.accTiming % 60)));
+				this.voteTime = (d < this.race.締切予定時刻.Date ? レース情報.初レース締切時刻(this.race.締切予定時刻).AddMinutes(-config.oddsAcquisitionRange) : new DateTime(d.Year, d.Month, d.Day, d.Hour, d.Minute, 0).AddMinutes(60 <= d.Second + config.accTiming % 60 ? 2 : 1)).AddSeconds(-(config.accTiming % 60));
 			}
 			else
 			{
-				this.voteTime = this.race.締切予定時刻.AddSeconds((double)(-(double)config.accTiming));
+				this.voteTime = this.race.締切予定時刻.AddSeconds(-config.accTiming);
 			}
 			// A passed deadline marks the vote 不成立, but a vote time is still returned.
 			if (this.race.締切予定時刻 <= d)
@@ -724,7 +724,6 @@ namespace boatrace
 					return true;
 				}
 
-				dtotal = 0.0;
 				v = BetUtil.DistributeAmount(out dtotal, list.ToArray(), this.amount);
 
 				if (v == null)

@@ -201,7 +201,6 @@ namespace boatrace
             string studyMonth= 日付 == null ? null : DateTime.ParseExact(日付, "yyyyMMdd", null).ToString("yyyy/MM/dd ");
             var hash = new Dictionary<JyoCode, 本日のレース>();
             n = 0;
-            t = 0;
             while (0 <= (n = cheat.nextElementByAttrib(n + 1, "is-fBold is-fs15")))
             {
                 switch (cheat.getTag(n))
@@ -211,7 +210,7 @@ namespace boatrace
                             break;
                         int num = 1;
                         bool notRace = false;
-                        string title = null;
+                        string title;
                         string 開催期間 = null;
                         string 日次 = null;
                         Dictionary<string, string> その他 = new Dictionary<string, string>();
@@ -231,7 +230,7 @@ namespace boatrace
                                     // The text before "R" is the race number, e.g. "7R" gives 7.
                                     if (0 <= (mark = buf.IndexOf("R")))
                                         num = int.Parse(buf.Substring(0, mark));
-                                    if (0 <= (mark = buf.IndexOf("中止")))
+                                    if (buf.Contains("中止"))
                                         notRace = true;
                                 }
                             }
@@ -306,7 +305,7 @@ namespace boatrace
                                 {
                                     if ((url = cheat.getAttribs(t + 1)) == null)
                                         break;
-                                    その他[cheat.getContents(t)] = cheat.getAttribs(t + 1).Substring(5).Replace("\"", "").Replace("&amp;", "&");
+                                    その他[cheat.getContents(t)] = url.Substring(5).Replace("\"", "").Replace("&amp;", "&");
                                 }
                         }
 
