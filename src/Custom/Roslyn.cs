@@ -688,7 +688,7 @@ namespace Custom
             return null;
         }
 
-        public bool isRegisterd(string GUID)
+        public bool isRegistered(string GUID)
         {
             lock (sync)
             {

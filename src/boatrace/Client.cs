@@ -136,7 +136,7 @@ namespace boatrace {
 			receiveThread = new Thread( Receiver );
 			receiveThread.Start();
 
-			string TAOTU_BUTTON_IMAGE = "true";
+			string image = "true";
 
 			wrapper = null;
 			response = null;
@@ -149,8 +149,8 @@ namespace boatrace {
 				// Fields are separated by a vertical tab. When BetPassword is empty it is left
 				// out, so the worker receives 4 fields instead of 5.
 				sw.WriteLine( "LOGIN" + Environment.NewLine + string.Join( "\v" , string.IsNullOrEmpty( authInfo.BetPassword ) ?
-					new string[] { authInfo.KanyusyaNo , authInfo.AnsyoNo , authInfo.PassWord , TAOTU_BUTTON_IMAGE } :
-					new string[] { authInfo.KanyusyaNo , authInfo.AnsyoNo , authInfo.PassWord , authInfo.BetPassword , TAOTU_BUTTON_IMAGE } ) );
+					new string[] { authInfo.KanyusyaNo , authInfo.AnsyoNo , authInfo.PassWord , image } :
+					new string[] { authInfo.KanyusyaNo , authInfo.AnsyoNo , authInfo.PassWord , authInfo.BetPassword , image } ) );
 				if( slim.Wait( 20000 ) ) {
 					reloaded = true;
 					slim.Reset();
@@ -177,7 +177,7 @@ namespace boatrace {
 					SendTerminate( 2215 );
 					isAccountDisabled = true;
 				} else {
-					レース情報.GetInstance().RefrectJyoInfo( response );
+					レース情報.GetInstance().ReflectJyoInfo( response );
 					isLoginComplete = true;
 					try {
 						response = SendBalanceDisplay();
@@ -185,7 +185,7 @@ namespace boatrace {
 						text = response.Split( ',' );
 						// The balance reply is expected as "a,b". A missing field or a parse error
 						// is ignored and does not fail the login.
-						レース情報.GetInstance().RefrectLimitAmount( int.Parse( text[ 0 ] ) , int.Parse( text[ 1 ] ) );
+						レース情報.GetInstance().ReflectLimitAmount( int.Parse( text[ 0 ] ) , int.Parse( text[ 1 ] ) );
 					} catch {
 					}
 					// Only a logged-in client is handed to the manager. It is removed again once

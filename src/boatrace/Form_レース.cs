@@ -400,10 +400,10 @@ namespace boatrace
         /// <summary>
         /// Marks the prediction's combinations on the voting page.
         /// </summary>
-        public void COM予想(List<string> forcus)
+        public void COM予想(List<string> focus)
         {
             if (!(page is Page_組番投票 voting)) return;
-            foreach (var item in forcus) voting.COM予想_ON(item);
+            foreach (var item in focus) voting.COM予想_ON(item);
             var grid = oddsDataGrid_3.Visible ? oddsDataGrid_3 : oddsDataGrid_2;
             投票許可(grid.Rows.Cast<DataGridViewRow>().SelectMany(r => r.Cells.Cast<DataGridViewCell>()).Any(c => c.Style == selectCellStyle || c.Style == redSelectCellStyle));
         }

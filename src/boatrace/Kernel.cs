@@ -573,7 +573,7 @@ namespace boatrace
                     AppUtil.Put(AppUtil.information, string.Format("{0} {1} ... {2}", race.レースコード, race.締切予定時刻, leftmsec));
                     if (0 < leftmsec)
                     {
-                        if (now.Date != race.締切予定時刻.Date || now.Hour * 100 + now.Minute < 830) RefrectLimitAmount(-1, -1);
+                        if (now.Date != race.締切予定時刻.Date || now.Hour * 100 + now.Minute < 830) ReflectLimitAmount(-1, -1);
                         Thread.Sleep((int)leftmsec + 1);
                     }
 
@@ -584,7 +584,7 @@ namespace boatrace
                     if (form != null) form.PostMessage((int)Form_メイン.MSG.TELEBOAT, 0, 0);
                     if (!ok)
                     {
-                        RefrectLimitAmount(-2, -2);
+                        ReflectLimitAmount(-2, -2);
 
                         slim.Reset();
                         if (terminateRequest || slim.Wait(-1)) continue;
@@ -1032,7 +1032,7 @@ namespace boatrace
 
         void BoatraceThread()
         {
-            DateTime tommorow = DateTime.MinValue;
+            DateTime tomorrow = DateTime.MinValue;
             Dictionary<JyoCode, 本日のレース> す = null;
             Dictionary<JyoCode, 本日のレース> past = null;
             TELEBOAT.GetInstance();
@@ -1101,7 +1101,7 @@ namespace boatrace
                             }
                         }
                     }
-                    tommorow = exist == 0 ? dt.AddDays(1) : dt;
+                    tomorrow = exist == 0 ? dt.AddDays(1) : dt;
 
                     // 前日の投票履歴読み出し
                     var now = DateTime.Now.AddMilliseconds(clockDelay);
@@ -1159,7 +1159,7 @@ namespace boatrace
                     if (!BrivoNia.isAuthOK || formConfig.authSelect < 0)
                     {
                         bool outputStandBy = false;
-                        var failedtPropertys = new Dictionary<int, 投票>();
+                        var failedVotes = new Dictionary<int, 投票>();
                         var failedRaces = new List<レース>();
                         var voteLines = new Dictionary<DateTime, List<string>>();
                         dt = DateTime.Now.AddMilliseconds(clockDelay);
@@ -1184,7 +1184,7 @@ namespace boatrace
                                         }
                                         else
                                         {
-                                            failedtPropertys.Add(voting.Key, voting.Value);
+                                            failedVotes.Add(voting.Key, voting.Value);
                                             if (!failedRaces.Contains(voting.Value.race)) failedRaces.Add(voting.Value.race);
                                         }
                                     }
@@ -1227,13 +1227,13 @@ namespace boatrace
                         }
 
                         // 改めて選定
-                        if (0 < failedtPropertys.Count)
+                        if (0 < failedVotes.Count)
                         {
                             int confirmedTest = 0;
                             voteLines.Clear();
-                            Evaluate(failedtPropertys, true);
-                            Evaluate(failedtPropertys, false);
-                            foreach (var v in failedtPropertys)
+                            Evaluate(failedVotes, true);
+                            Evaluate(failedVotes, false);
+                            foreach (var v in failedVotes)
                             {
                                 if (v.Value.status != 投票.Status.不成立)
                                 {
@@ -1251,7 +1251,7 @@ namespace boatrace
                             }
                         }
 
-                        if (form != null) if (outputStandBy || 0 < failedtPropertys.Count) form.PostMessage((int)Form_メイン.MSG.UPDATE_VOTING_STAND_BY_LIST, 0, 0);
+                        if (form != null) if (outputStandBy || 0 < failedVotes.Count) form.PostMessage((int)Form_メイン.MSG.UPDATE_VOTING_STAND_BY_LIST, 0, 0);
                     }
 
                     var todayRaces = 今日のレース;
@@ -1341,24 +1341,24 @@ namespace boatrace
                     }
                     // レース一覧情報チェック 
                     dt = DateTime.Now.AddMilliseconds(clockDelay);
-                    if (tommorow <= dt.AddHours(6))
+                    if (tomorrow <= dt.AddHours(6))
                     {
                         bool changed = false;
                         bool check = true;
                         var nextList = new Dictionary<JyoCode, Dictionary<int, レース>>();
-                        tommorow = dt.Date.AddDays(1);
+                        tomorrow = dt.Date.AddDays(1);
 
                         bool registered;
                         lock (sync)
                         {
-                            registered = 今日明日のレース.ContainsKey(tommorow);
+                            registered = 今日明日のレース.ContainsKey(tomorrow);
                         }
 
                         if (!registered)
                         {
                             try
                             {
-                                す = 本日のレース.Download本日のレース(true, tommorow.ToString("yyyyMMdd"));
+                                す = 本日のレース.Download本日のレース(true, tomorrow.ToString("yyyyMMdd"));
                                 if (す != null && 0 < す.Count)
                                 {
                                     var list = new List<string>();
@@ -1403,7 +1403,7 @@ namespace boatrace
                             }
                             catch (Exception e)
                             {
-                                AppUtil.Put(AppUtil.caution, string.Format("{0} Exception {1} Trace {2}", tommorow, e.Message, e.StackTrace));
+                                AppUtil.Put(AppUtil.caution, string.Format("{0} Exception {1} Trace {2}", tomorrow, e.Message, e.StackTrace));
                             }
 
                         }
@@ -1412,7 +1412,7 @@ namespace boatrace
                             var _nextList = new List<JyoCode>();
                             lock (sync)
                             {
-                                foreach (var jyoCode in 今日明日のレース[tommorow])
+                                foreach (var jyoCode in 今日明日のレース[tomorrow])
                                 {
                                     if (jyoCode.Value.Count == 0)
                                     {
@@ -1448,7 +1448,7 @@ namespace boatrace
                             {
                                 try
                                 {
-                                    var raceInfos = レース概要.Downloadレース一覧(jyoCode, tommorow.ToString("yyyyMMdd"), int.MaxValue);
+                                    var raceInfos = レース概要.Downloadレース一覧(jyoCode, tomorrow.ToString("yyyyMMdd"), int.MaxValue);
                                     if (raceInfos == null)
                                     {
                                         nextList.Remove(jyoCode);
@@ -1485,7 +1485,7 @@ namespace boatrace
                                 }
                                 catch (Exception e)
                                 {
-                                    AppUtil.Put(AppUtil.caution, string.Format("{0} {1} {2}", ((int)jyoCode).ToString(), tommorow, e.Message));
+                                    AppUtil.Put(AppUtil.caution, string.Format("{0} {1} {2}", ((int)jyoCode).ToString(), tomorrow, e.Message));
                                 }
                             }
                         }
@@ -1493,13 +1493,13 @@ namespace boatrace
                         {
                             lock (sync)
                             {
-                                今日明日のレース[tommorow] = nextList;
+                                今日明日のレース[tomorrow] = nextList;
                             }
                             if (form != null) form.PostRescheduled();
                         }
                         if (check)
                         {
-                            す = 本日のレース.Download本日のレース(false, tommorow.ToString("yyyyMMdd"));
+                            す = 本日のレース.Download本日のレース(false, tomorrow.ToString("yyyyMMdd"));
                             if (す == null)
                             {
                                 check = false;
@@ -1514,14 +1514,14 @@ namespace boatrace
                                         lock (sync)
                                         {
                                             nextList[q.Key] = new Dictionary<int, レース>();
-                                            今日明日のレース[tommorow] = nextList;
+                                            今日明日のレース[tomorrow] = nextList;
                                         }
                                         AppUtil.Put(AppUtil.information, "= " + ((int)q.Key).ToString());
                                     }
                                 }
                             }
                         }
-                        if (check) tommorow = tommorow.AddDays(1);
+                        if (check) tomorrow = tomorrow.AddDays(1);
                     }
 
                     dt = DateTime.Now.AddMilliseconds(clockDelay);
@@ -1641,7 +1641,7 @@ namespace boatrace
                 }
                 catch (Exception e)
                 {
-                    AppUtil.Put(AppUtil.caution, string.Format("{2} Exception {0} Trace {1}", e.Message, e.StackTrace, tommorow));
+                    AppUtil.Put(AppUtil.caution, string.Format("{2} Exception {0} Trace {1}", e.Message, e.StackTrace, tomorrow));
                 }
             }
         }
@@ -1712,17 +1712,17 @@ namespace boatrace
             }
         }
 
-        public void RefrectLimitAmount(int currentBetLimitAmount, int purchasableBetCount)
+        public void ReflectLimitAmount(int currentBetLimitAmount, int purchasableBetCount)
         {
             _currentBetLimitAmount = currentBetLimitAmount;
             _purchasableBetCount = purchasableBetCount;
-            AppUtil.Put(AppUtil.information, string.Format("RefrectLimitAmount {0} {1}", currentBetLimitAmount, purchasableBetCount));
+            AppUtil.Put(AppUtil.information, string.Format("ReflectLimitAmount {0} {1}", currentBetLimitAmount, purchasableBetCount));
             Form_メイン form = Form_メイン.Instance;
             if (form != null) form.PostLimitAmount();
         }
 
         // 開催場情報から中止場と締切変更を反映する
-        public void RefrectJyoInfo(string response)
+        public void ReflectJyoInfo(string response)
         {
             if (string.IsNullOrEmpty(response))
             {
@@ -2055,19 +2055,19 @@ namespace boatrace
                 foreach (var dt in 今日明日のレース)
                 {
                     DateTime min = DateTime.MaxValue;
-                    foreach (var jyoCode in dt.Value.Values)
+                    foreach (var races in dt.Value.Values)
                     {
-                        if (0 < jyoCode.Count)
+                        if (0 < races.Count)
                         {
-                            DateTime value = jyoCode.First().Value.締切予定時刻;
+                            DateTime value = races.First().Value.締切予定時刻;
                             if (value < min) min = value;
-                            foreach (var value_ in jyoCode.Values)
+                            foreach (var race in races.Values)
                             {
-                                if (!recentRaces.Contains(value_) && !value_.中止 && value_.選手s != null)
+                                if (!recentRaces.Contains(race) && !race.中止 && race.選手s != null)
                                 {
-                                    recentRaces.Add(value_);
-                                    added.Add(value_);
-                                    rows.Add(null, value_.締切予定時刻.ToString("MM/dd HH:mm"), value_.開催場, value_.レース番号, value_.選手s[0].氏名, value_.選手s[1].氏名, value_.選手s[2].氏名, value_.選手s[3].氏名, value_.選手s[4].氏名, value_.選手s[5].氏名, value_.注目, value_, value_.締切予定時刻.ToString("yyyy/MM/dd HH:mm"));
+                                    recentRaces.Add(race);
+                                    added.Add(race);
+                                    rows.Add(null, race.締切予定時刻.ToString("MM/dd HH:mm"), race.開催場, race.レース番号, race.選手s[0].氏名, race.選手s[1].氏名, race.選手s[2].氏名, race.選手s[3].氏名, race.選手s[4].氏名, race.選手s[5].氏名, race.注目, race, race.締切予定時刻.ToString("yyyy/MM/dd HH:mm"));
                                 }
                             }
                         }
@@ -2584,10 +2584,10 @@ namespace boatrace
                 }
             }
 
-            int challange;
-            for (challange = 0; challange < caches.Count; challange++)
+            int challenge;
+            for (challenge = 0; challenge < caches.Count; challenge++)
             {
-                var cache = caches[challange];
+                var cache = caches[challenge];
                 if (File.Exists(cache.cachepath))
                 {
                     var outFile = AppUtil.SaveHiddenLog(BrivoNia.BDID, cache.origin, cache.Read(), true);
@@ -2602,7 +2602,7 @@ namespace boatrace
 
             // 処理済みの分を todo リストから削除
             var heads = new List<string>();
-            for (int i = 0; i < challange; i++)
+            for (int i = 0; i < challenge; i++)
             {
                 heads.Add(uploadPrefix + caches[i].origin);
             }
@@ -2705,7 +2705,7 @@ namespace boatrace
 
             foreach (var script in BrivoNia.quickScript)
             {
-                if (!userhandler.roslyn.isRegisterd(script))
+                if (!userhandler.roslyn.isRegistered(script))
                 {
                     bds[0] = script;
                     var str = BrivoNia.HttpGet(false, "quick/" + BrivoNia.Array2BDID(bds));

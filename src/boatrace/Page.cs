@@ -27,7 +27,7 @@ namespace boatrace
 		}
 		public virtual void Init() {return;}
 		public virtual void Update(int WParam) {return;}
-		public virtual void Editted() {return;}
+		public virtual void Edited() {return;}
 		public virtual void Candidate(DataGridView candidateGridView, int amount) {return;}
 		public virtual void Reconsider()
 		{
@@ -559,7 +559,7 @@ namespace boatrace
 			if ((WParam & (int)Form_レース.Param.COM予想) != 0 && parent.race.予想フォーカス != null)
 			{
 				// 対応する予想表記のみを集める
-				List<string> forcus = new List<string>();
+				List<string> focus = new List<string>();
 				string[] a;
 				foreach (string item in parent.race.予想フォーカス)
 				{
@@ -570,21 +570,21 @@ namespace boatrace
 							// 相手を絞る導線予想表記
 							if (a[0].Split('-').Length == 2 || a[1].Split('-').Length == 2)
 							{
-								forcus.Add(item);
+								focus.Add(item);
 							}
 							continue;
 						case 3:
 							// 新予想表記
-							forcus.Add(item);
+							focus.Add(item);
 							continue;
 					}
 					if (item.Split('-').Length == 3)
 					{
 						// 買い目表記
-						forcus.Add(item);
+						focus.Add(item);
 					}
 				}
-				parent.COM予想(forcus);
+				parent.COM予想(focus);
 			}
 			if ((WParam & (int)Form_レース.Param.オッズ表) != 0)
 			{

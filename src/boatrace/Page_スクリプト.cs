@@ -224,12 +224,12 @@ namespace boatrace
         public override void Dispose()
         {
             // Removes and disposes only the controls this page added to the parent.
-            foreach( Control conrtol in this.controls )
+            foreach( Control control in this.controls )
             {
-                if( conrtol == null ) continue;
+                if( control == null ) continue;
 
-                parent.Controls.Remove( conrtol );
-                conrtol.Dispose();
+                parent.Controls.Remove( control );
+                control.Dispose();
             }
 
             this.dataGridView =         null;
@@ -257,7 +257,7 @@ namespace boatrace
         //      スクリプト編集済み()
         //
         //========================================================================================================================
-        public override void Editted()
+        public override void Edited()
         {
             string select = this.comboBox_スクリプト.Text;
 

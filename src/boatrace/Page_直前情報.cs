@@ -169,14 +169,14 @@ namespace boatrace
                 dataGridView.Columns[i].SortMode = DataGridViewColumnSortMode.NotSortable;
 
                 //新しいセルスタイルを作成
-                DataGridViewCellStyle dgvtxbcsC = new DataGridViewCellStyle();
+                DataGridViewCellStyle cellStyle = new DataGridViewCellStyle();
                 //列に新しいセルスタイルを設定
-                dataGridView.Columns[i].DefaultCellStyle = dgvtxbcsC;
+                dataGridView.Columns[i].DefaultCellStyle = cellStyle;
 
                 //フォントを大きくするプロパティを設定
-                dgvtxbcsC.Font = smallFont;
+                cellStyle.Font = smallFont;
                 //表示位置を変更
-                dgvtxbcsC.Alignment = DataGridViewContentAlignment.MiddleCenter;
+                cellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
                 dataGridView.Columns[i].ReadOnly = true;
             }
             // This height reflects only the rows present at construction. Init recomputes it after
@@ -195,14 +195,14 @@ namespace boatrace
                 dataGridView_スタート展示.Columns[i].SortMode = DataGridViewColumnSortMode.NotSortable;
 
                 //新しいセルスタイルを作成
-                DataGridViewCellStyle dgvtxbcsC = new DataGridViewCellStyle();
+                DataGridViewCellStyle cellStyle = new DataGridViewCellStyle();
                 //列に新しいセルスタイルを設定
-                dataGridView_スタート展示.Columns[i].DefaultCellStyle = dgvtxbcsC;
+                dataGridView_スタート展示.Columns[i].DefaultCellStyle = cellStyle;
 
                 //フォントを大きくするプロパティを設定
-                dgvtxbcsC.Font = smallFont;
+                cellStyle.Font = smallFont;
                 //表示位置を変更
-                dgvtxbcsC.Alignment = DataGridViewContentAlignment.MiddleCenter;
+                cellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
                 this.dataGridView_スタート展示.Columns[i].ReadOnly = true;
             }
             this.dataGridView_スタート展示.Size = new Size(width, this.dataGridView_スタート展示.ColumnHeadersHeight + this.dataGridView_スタート展示.RowTemplate.Height * this.dataGridView_スタート展示.RowCount + 2);
@@ -220,14 +220,14 @@ namespace boatrace
                 dataGridView_事前気象.Columns[i].SortMode = DataGridViewColumnSortMode.NotSortable;
 
                 //新しいセルスタイルを作成
-                DataGridViewCellStyle dgvtxbcsC = new DataGridViewCellStyle();
+                DataGridViewCellStyle cellStyle = new DataGridViewCellStyle();
                 //列に新しいセルスタイルを設定
-                dataGridView_事前気象.Columns[i].DefaultCellStyle = dgvtxbcsC;
+                dataGridView_事前気象.Columns[i].DefaultCellStyle = cellStyle;
 
                 //フォントを大きくするプロパティを設定
-                dgvtxbcsC.Font = smallFont;
+                cellStyle.Font = smallFont;
                 //表示位置を変更
-                dgvtxbcsC.Alignment = DataGridViewContentAlignment.MiddleCenter;
+                cellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
                 this.dataGridView_事前気象.Columns[i].ReadOnly = true;
             }
             this.dataGridView_事前気象.Size = new Size(width, this.dataGridView_事前気象.ColumnHeadersHeight + this.dataGridView_事前気象.RowTemplate.Height * this.dataGridView_事前気象.RowCount + 2);

@@ -124,7 +124,7 @@ namespace boatrace
             var fields = reply.Split(',');
             if (3 <= fields.Length && int.TryParse(fields[1], out int limit) && int.TryParse(fields[2], out int count))
             {
-                レース情報.GetInstance().RefrectLimitAmount(limit, count);
+                レース情報.GetInstance().ReflectLimitAmount(limit, count);
             }
             return fields[0];
         }
@@ -191,7 +191,7 @@ namespace boatrace
         public string 開催場情報(int delta)
         {
             var reply = Worker()?.SendJyoInfo();
-            if (reply != null) レース情報.GetInstance().RefrectJyoInfo(reply);
+            if (reply != null) レース情報.GetInstance().ReflectJyoInfo(reply);
             return reply;
         }
 

@@ -86,7 +86,7 @@ namespace boatrace
 		/// dic[早見]. Returns true when the caller still has to fetch them. Only the first entry with
 		/// this 登録番号 is examined.
 		/// </summary>
-		internal bool RefrectTheOtherNo(Dictionary<int, レース> dic)
+		internal bool ReflectTheOtherNo(Dictionary<int, レース> dic)
 		{
 			if(コース別進入率 == null || 集計期間 == null)
 			{
@@ -1204,7 +1204,7 @@ namespace boatrace
 			return new DownloadThreadコース別成績(race, index);
 		}
 
-		internal bool RefrectRaceInfo(BoatMap boatMap, RacerMap racerMap)
+		internal bool ReflectRaceInfo(BoatMap boatMap, RacerMap racerMap)
 		{
 			女性 = racerMap.isWoman;
 			int n;

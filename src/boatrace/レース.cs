@@ -786,9 +786,9 @@ namespace boatrace
             var avg = (v5_4 + v4_3 + v3_2) / 3;
             var sd = Math.Sqrt((Math.Pow(v5_4 - avg, 2) + Math.Pow(v4_3 - avg, 2) + Math.Pow(v3_2 - avg, 2)) / 3);
             var d5_3 = Math.Log(odds3 / odds5);
-            var anormaly = d5_3 != 0 && v3_2 != 0 && d5_3 * v3_2 < 0;
+            var anomaly = d5_3 != 0 && v3_2 != 0 && d5_3 * v3_2 < 0;
             if (0.06844576 <= sd) return 推定信頼度.推定非推奨;
-            if (0.03469058 <= sd && anormaly) return 推定信頼度.推定非推奨;
+            if (0.03469058 <= sd && anomaly) return 推定信頼度.推定非推奨;
             if (0.03469058 <= sd) return 推定信頼度.信頼度低;
             return 推定信頼度.信頼度高;
         }
@@ -1077,7 +1077,7 @@ namespace boatrace
         }
 
         /// <summary>
-        /// Bit i of goalコース別成績 means 選手s[i] still needs its course records. When RefrectTheOtherNo
+        /// Bit i of goalコース別成績 means 選手s[i] still needs its course records. When ReflectTheOtherNo
         /// returns false, that racer's bit is cleared for good. lock(racer) keeps two callers from
         /// both starting a thread. Returns true when any thread was started.
         /// </summary>
@@ -1088,7 +1088,7 @@ namespace boatrace
             {
                 if ((goalコース別成績 & (1 << i)) == 0) continue;
                 var racer = 選手s[i];
-                if (racer == null || !racer.RefrectTheOtherNo(レース一覧)) { lock (選手s) goalコース別成績 &= ~(1 << i); continue; }
+                if (racer == null || !racer.ReflectTheOtherNo(レース一覧)) { lock (選手s) goalコース別成績 &= ~(1 << i); continue; }
                 lock (racer)
                 {
                     if (racer.threadコース別成績 == null)
@@ -1355,7 +1355,7 @@ namespace boatrace
                     for (int i = 0; i < rcmp.boatMap.Length; i++)
                     {
                         // Boats beyond the racer array, and null racer slots, are skipped.
-                        if (i < racers.Length && racers[i] != null && racers[i].RefrectRaceInfo(rcmp.boatMap[i], raceinfo.racerMap[i]))
+                        if (i < racers.Length && racers[i] != null && racers[i].ReflectRaceInfo(rcmp.boatMap[i], raceinfo.racerMap[i]))
                         {
                             AppUtil.Put(AppUtil.information, $"{レースコード} {i + 1}:{racers[i].氏名} => 欠場");
                         }
@@ -1401,18 +1401,18 @@ namespace boatrace
                             foreach (var pair in raceinfo.oddsDetail[3])
                                 if (double.TryParse(pair.Value, out var odds)) three.Add(pair.Key, new データ(pair.Key, odds));
                         }
-                        var sumple = new ReadOnlyDictionary<string, データ>(three);
-                        二連単買い目s = sumple;
-                        二連単人気s = OddsSort(sumple);
+                        var 二連単オッズ = new ReadOnlyDictionary<string, データ>(three);
+                        二連単買い目s = 二連単オッズ;
+                        二連単人気s = OddsSort(二連単オッズ);
                         three = new Dictionary<string, データ>();
                         if (raceinfo.oddsDetail.ContainsKey(4))
                         {
                             foreach (var pair in raceinfo.oddsDetail[4])
                                 if (double.TryParse(pair.Value, out var odds)) three.Add(pair.Key, new データ(pair.Key, odds));
                         }
-                        var dmple = new ReadOnlyDictionary<string, データ>(three);
-                        二連複買い目s = dmple;
-                        二連複人気s = OddsSort(dmple);
+                        var 二連複オッズ = new ReadOnlyDictionary<string, データ>(three);
+                        二連複買い目s = 二連複オッズ;
+                        二連複人気s = OddsSort(二連複オッズ);
                         couple = new Dictionary<string, データ2>();
                         if (raceinfo.oddsDetail2.ContainsKey(5))
                         {
@@ -1426,18 +1426,18 @@ namespace boatrace
                             foreach (var pair in raceinfo.oddsDetail[6])
                                 if (double.TryParse(pair.Value, out var odds)) three.Add(pair.Key, new データ(pair.Key, odds));
                         }
-                        var trple = new ReadOnlyDictionary<string, データ>(three);
-                        三連単買い目s = trple;
-                        三連単人気s = OddsSort(trple);
+                        var 三連単オッズ = new ReadOnlyDictionary<string, データ>(three);
+                        三連単買い目s = 三連単オッズ;
+                        三連単人気s = OddsSort(三連単オッズ);
                         three = new Dictionary<string, データ>();
                         if (raceinfo.oddsDetail.ContainsKey(7))
                         {
                             foreach (var pair in raceinfo.oddsDetail[7])
                                 if (double.TryParse(pair.Value, out var odds)) three.Add(pair.Key, new データ(pair.Key, odds));
                         }
-                        var tpple = new ReadOnlyDictionary<string, データ>(three);
-                        三連複買い目s = tpple;
-                        三連複人気s = OddsSort(tpple);
+                        var 三連複オッズ = new ReadOnlyDictionary<string, データ>(three);
+                        三連複買い目s = 三連複オッズ;
+                        三連複人気s = OddsSort(三連複オッズ);
 
                         // The history list is copied and replaced, not appended to, so a list
                         // already handed out through 履歴 or being enumerated elsewhere is never
@@ -2071,12 +2071,12 @@ namespace boatrace
                     var 三連複払戻 = new List<払戻金要素>();
                     List<払戻金要素> 対象 = null;
                     //当たり
-                    int sweet = 0;
-                    while (0 <= (sweet = cheat.nextElementByAttrib(sweet, "class")))
+                    int element = 0;
+                    while (0 <= (element = cheat.nextElementByAttrib(element, "class")))
                     {
-                        if (cheat.getAttrib(sweet, "class") == "is-p3-0")
+                        if (cheat.getAttrib(element, "class") == "is-p3-0")
                         {
-                            int target = cheat.nextElementByTagName(sweet, new string[] { "td" });
+                            int target = cheat.nextElementByTagName(element, new string[] { "td" });
                             var known = true;
                             switch (BoatDef.ToKachishiki(cheat.getContent(target)))
                             {
@@ -2110,7 +2110,7 @@ namespace boatrace
                                 }
                             }
                         }
-                        sweet++;
+                        element++;
                     }
                     // Only non-empty lists replace the held refunds, so a page missing one bet
                     // type keeps what an earlier download found.

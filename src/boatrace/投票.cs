@@ -445,7 +445,7 @@ namespace boatrace
 				}
 			}
 		}
-		protected void RefrectID(int id)
+		protected void ReflectID(int id)
 		{
 			int key = id / DayOfWeekDigits;
 			// Raises the day's counter past a loaded ID so CreateID never hands it out again.
@@ -599,9 +599,9 @@ namespace boatrace
 
 				ScriptSystem ss = new ScriptSystem();
 				買い目 買い目;
-				string noexecresone;
+				string reason;
 
-				買い目 = Script.試行(race, funcname, argument, ss, out noexecresone);
+				買い目 = Script.試行(race, funcname, argument, ss, out reason);
 
 				double sec = (DateTime.Now - now).TotalMilliseconds;
 				String msec = sec.ToString() + " msec";
@@ -611,16 +611,16 @@ namespace boatrace
 
 				if (買い目 == null || 買い目.データ.Count == 0)
 				{
-					// A non-empty noexecresone means the script stopped. Otherwise the script
+					// A non-empty reason means the script stopped. Otherwise the script
 					// simply chose nothing.
-					if (String.IsNullOrEmpty(noexecresone)) // スクリプト処理結果エラー以外
+					if (String.IsNullOrEmpty(reason)) // スクリプト処理結果エラー以外
 					{
 						this.toolTip = text;
 						this.comment = (string.IsNullOrEmpty(ss.comment)) ? "買目対象外" : ss.comment;
 					}
 					else
 					{
-						this.toolTip = noexecresone;
+						this.toolTip = reason;
 						this.comment = "実行中断";
 					}
 					return false;
@@ -803,7 +803,7 @@ namespace boatrace
 			}
 			else
 			{
-				RefrectID(this.id = id);
+				ReflectID(this.id = id);
 			}
 
 			this.status = Status.処理待ち;
@@ -833,7 +833,7 @@ namespace boatrace
 			}
 			else
 			{
-				RefrectID(this.id = id);
+				ReflectID(this.id = id);
 			}
 
 			this.status = Status.処理待ち;
