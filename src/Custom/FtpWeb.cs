@@ -44,7 +44,6 @@ namespace Custom
                     {
                         result = reader.ReadToEnd();
                     }
-                    response.Close();
                 }
             }
             catch { }
@@ -164,7 +163,6 @@ namespace Custom
                         stream.Write(buffer, 0, readlen);
                     }
                 }
-                ftpRes.Close();
             }
         }
         public void Download(string path, string filepath, bool append = true)
