@@ -112,7 +112,7 @@ namespace boatrace
                     }
                 }
 
-                this.popularityGridView.Size = new Size( width, 2 + this.popularityGridView.ColumnHeadersHeight + this.popularityGridView.RowTemplate.Height * rows );
+                this.popularityGridView.Size = new Size( width, height );
             }
 
             // Columns come in groups of three: rank, combination, odds. Selections are dropped in
